@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using BrireTo.SDK.LDCommonStd.Core;
+using BrireTo.SDK.LDCommonStd.Extension;
+using BrireTo.SDK.LDCommonStd.Interface;
+using BrireTo.SDK.LDCommonStd.Legacy;
+using BrireTo.SDK.LDTranslatorStd.Utilities;
+
+namespace BrireTo.SDK.LDTranslatorStd
+{
+    [FileSectionAttribute(Section = SpartanFileBlock.MeasHist), FileVersionAttribute(Version = SpartanFileBlockVersion.v2)]
+    public class SpartanMeasHistParserV2 : SpartanRecordParser
+    {
+        /// <summary>
+        /// Parses measurement history blocks in a binary file and adds their data to the given SpartanRecord.
+        /// </summary>
+        /// <param name="source">Open binary file containing the block.</param>
+        /// <param name="blockVersion">Block version.</param>
+        /// <param name="manifestEntry">Manifest entry for this record.</param>
+        /// <param name="record">Record to add data to.</param>
+        /// <returns>ParseResult.CriticalError if there was a file parsing error, ParseResult.PartialError if some of the records failed to parse, ParseResult.NoResult if there was no matching block for this parser in the file, ParseResult.Success if it finished parsing successfully.</returns>
+        public override ParseResult Parse(System.IO.Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        {
+            ParseResult result = ParseResult.NoResult;
+            bool goodRecord = false;
+            int goodRecs = 0;
+            
+            if (record is SpartanRecord rec && manifestEntry.length > 0)
+            {
+                source.Seek((long) manifestEntry.startOffset, System.IO.SeekOrigin.Begin);
+                long measHistEndOffset = manifestEntry.startOffset + (long) manifestEntry.length;
+                FileInfoHeaderSpartan_t fileInfo = source.ReadStruct<FileInfoHeaderSpartan_t>();
+                int measHistFileTag = 730000000 + (int) BlockTagSpartan.MeasHist;
+                int measHistEndTag = (int) BlockTagSpartan.MeasHist - 730000000;
+
+                if (fileInfo.tag == measHistFileTag)
+                {
+                    result = ParseResult.NoResult;
+
+                    if (rec.Intervals == null)
+                    {
+                        rec.Intervals = new List<SpartanInterval>();
+                    }
+
+                    int blockSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(MeasHistSpartan_t));
+
+                    while (source.Position < measHistEndOffset)
+                    {
+                        long testOffset = source.Position;
+                        MeasHistSpartan_t test = source.ReadStruct<MeasHistSpartan_t>();
+
+                        long testOffsetEnd = source.Position;
+                        if (testOffset == testOffsetEnd) // end of file.
+                        {
+                            break;
+                        }
+                        source.Position = testOffset;
+
+                        MeasHistSpartan_t measRec = new MeasHistSpartan_t();
+                        measRec.measRecordHeader = source.ReadStruct<BlockHeaderSpartan_t>();
+                        goodRecord = VerifyBlockHeader(measRec.measRecordHeader, rec, BlockTagSpartan.MeasHist);
+
+                        if (goodRecord)
+                        {
+                            long recordBegin = source.Position;
+                            long recordEnd = recordBegin + measRec.measRecordHeader.length;
+
+                            while (source.Position < Math.Min(recordEnd, measHistEndOffset))
+                            {
+                                testOffset = source.Position;
+                                BlockHeaderSpartan_t test2 = source.ReadStruct<BlockHeaderSpartan_t>();
+
+                                if (testOffset == source.Position)
+                                {
+                                    break;
+                                }
+
+                                BlockTagSpartan tag = (BlockTagSpartan) (test2.starttag - 730000000);
+                                switch (tag)
+                                {
+                                    case BlockTagSpartan.MeasAnyData:
+                                        measRec.measAnyDataHeader = test2;
+                                        measRec.measAnyData = source.ReadStruct<MeasAnyDataSpartan_t>();
+                                        (bool success, MeasHistSpartan_t resultMeasRec) =
+                                            ParseMeasHistAnyData(source, rec, measRec); measRec = resultMeasRec;
+                                        goodRecord = success;
+                                        break;
+                                    default:
+                                        break;
+                                }
+
+                                if (!goodRecord)
+                                {
+                                    goodRecs++;
+                                }
+                            }
+
+                            measRec.measRecordFooter = source.ReadStruct<BlockFooterSpartan_t>();
+                            if (goodRecord && measRec.measRecordFooter.endtag == measHistEndTag)
+                            {
+                                SpartanInterval interval = new SpartanInterval();
+                                interval.AssignPropertiesFromStruct(rec, measRec);
+                                rec.Intervals.Add(interval);
+                            }
+                        }
+                    }
+
+                    result = goodRecs > 0 ? ParseResult.PartialError : goodRecord ? ParseResult.Success : ParseResult.CriticalError;
+                }
+            }
+
+            return result;
+        }
+
+        private (bool, MeasHistSpartan_t) ParseMeasHistAnyData(System.IO.Stream source, SpartanRecord rec, MeasHistSpartan_t measRec)
+        {
+            bool goodRecord = false;
+
+            if (VerifyBlockHeader(measRec.measAnyDataHeader, rec, BlockTagSpartan.MeasAnyData))
+            {
+                byte[] measAnyDataBytes = LDConvert.StructToByteArray(measRec.measAnyData, 0);
+                ushort measCrc = Crc.Crc16(0, measAnyDataBytes, 0, measRec.measAnyDataHeader.length);
+                measRec.measAnyDataFooter = source.ReadStruct<BlockFooterSpartan_t>();
+                goodRecord = measCrc == measRec.measAnyDataFooter.crc && measRec.measAnyDataFooter.endtag == (int) BlockTagSpartan.MeasAnyData - 730000000;
+            }
+
+            return (goodRecord, measRec);
+        }
+    }
+}
