@@ -93,6 +93,33 @@ namespace BrireTo.SDK.LDTranslatorStd
             return result;
         }
 
+        private int ParseDeviceInfo(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
+        {
+            _overallFile.deviceInfoHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
+            if (_overallFile.deviceInfoHeader.starttag == 730000000 + (int)BlockTagSpartan.DeviceInfo
+                    && _overallFile.deviceInfoHeader.ver >= SpartanConstants.DeviceInfoVersion
+                    && _overallFile.deviceInfoHeader.length > 0
+                    && _overallFile.deviceInfoHeader.length <= overallBytes.Length)
+            {
+                source.Read(overallBytes, 0, _overallFile.deviceInfoHeader.length);
+                _overallFile.deviceInfo = LDConvert.ByteArrayToStruct<DeviceInfoSpartan_t>(overallBytes, 0);
+                var calcCrc = Crc.Crc16(0, overallBytes, 0, _overallFile.deviceInfoHeader.length);
+                source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.deviceInfoFooter));
+                _overallFile.deviceInfoFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
+                if (calcCrc == _overallFile.deviceInfoFooter.crc && _overallFile.deviceInfoFooter.endtag == (int)BlockTagSpartan.DeviceInfo - 730000000)
+                {
+                    dataRec.DeviceInfo = _overallFile.deviceInfo;
+                    dataRec.Model = new string(_overallFile.deviceInfo.Model.value).Trim('\0');
+                    dataRec.MeterType = LDConvert.GetMeterTypeFromModel(dataRec.Model);
+                    dataRec.SerialNumber = new string(_overallFile.deviceInfo.SerialNumber.value).Trim('\0');
+                    dataRec.FwVersion = new string(_overallFile.deviceInfo.FWVersion.value).Trim('\0');
+                    parseSuccesses++;
+                }
+            }
+
+            return parseSuccesses;
+        }
+
         private int ParseDeviceDesc(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.deviceDescHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);

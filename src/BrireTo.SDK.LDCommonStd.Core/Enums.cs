@@ -1,0 +1,152 @@
+using System;
+using BrireTo.SDK.LDCommonStd.Translate;
+
+namespace BrireTo.SDK.LDCommonStd.Core
+{
+    /// <summary>
+    /// Block kinds of a data file. A block's start tag is 730000000 plus the value, its end tag
+    /// the value minus 730000000.
+    /// </summary>
+    public enum BlockTagSpartan
+    {
+        [DisplayString("Meter Settings")] METER_SETTINGS = 0,
+        [DisplayString("System Settings")] SystemSettings = 1,
+        SysSettings = SystemSettings,
+        [DisplayString("Measurement Settings")] MeasurementSettings = 2,
+        MeasSettings = MeasurementSettings,
+        [DisplayString("Measurement History")] MeasHist = 3,
+        MEAS = MeasHist,
+        [DisplayString("Overall Data")] OverallData = 4,
+        NoiseData = OverallData,
+        [DisplayString("Measurement Data")] MeasAnyData = 5,
+        [DisplayString("OBA Data")] ObaData = 6,
+        Oba = ObaData,
+        [DisplayString("Time History")] TIME_HISTORY = 7,
+        TimeHist = TIME_HISTORY,
+        SPARTAN_BLK_TIMEHIST = TIME_HISTORY,
+        [DisplayString("Sound Recording")] SREC = 8,
+        SPARTAN_BLK_SOUNDRECORD = SREC,
+        [DisplayString("Session Log")] STOP_LOG = 9,
+        SPARTAN_BLK_SESSIONLOG = STOP_LOG,
+        [DisplayString("Note")] NOTE = 10,
+        Note = NOTE,
+        [DisplayString("Manifest")] Manifest = 11,
+        [DisplayString("Device Info")] DeviceInfo = 12,
+        [DisplayString("Pre Calibration")] PreCal = 13,
+        [DisplayString("Post Calibration")] PostCal = 14,
+        [DisplayString("Exceedances")] Excd = 15,
+        [DisplayString("Ln Data")] LnData = 16,
+        [DisplayString("Daily Data")] DailyData = 17,
+        [DisplayString("Profile")] Profile = 18,
+        [DisplayString("Range Data")] RangeData = 19,
+        [DisplayString("Device Information")] DeviceInformation = 20
+    }
+
+    /// <summary>
+    /// Sections of a data file, as listed in its manifest; also used to select sections.
+    /// </summary>
+    [Flags]
+    public enum SpartanFileBlock
+    {
+        OverallData = 1,
+        Overall = OverallData,
+        SpartanOverallDataBlock = OverallData,
+        OverallNotes = OverallData,
+        StopLog = 2,
+        SessionLog = StopLog,
+        Notes = 4,
+        Note = Notes,
+        TimeHistory = 8,
+        TimeHist = TimeHistory,
+        SampleRecord = 16,
+        SoundRecord = SampleRecord,
+        MeasurementData = 32,
+        MeasHist = MeasurementData,
+        AnyBlock = 63
+    }
+
+    public enum SpartanFileBlockVersion
+    {
+        v0 = 0,
+        Version1 = 1,
+        V1 = Version1,
+        v1 = Version1,
+        Version2 = 2,
+        v2 = Version2,
+        v3 = 3,
+        V3 = v3,
+        Version4 = 4,
+        Version5 = 5,
+        V6 = 6,
+        V7 = 7,
+        SpartanOverallDataParser_V8 = 8
+    }
+
+    /// <summary>
+    /// Outcome of a parse, from best to worst.
+    /// </summary>
+    public enum ParseResult
+    {
+        NoResult,
+        Success,
+        PartialError,
+        ParseError,
+        BadFileHeader,
+        CriticalError
+    }
+
+    public enum MeterType
+    {
+        Unknown,
+        Spartan730,
+        Spartan821,
+        Hvm
+    }
+
+    public enum PropOnOff_t : byte
+    {
+        OFF = 0,
+        ON = 1
+    }
+
+    /// <summary>
+    /// Time history logging period; the value is the period in seconds.
+    /// </summary>
+    public enum DosTimeHistPeriod_t : short
+    {
+        TIMEHIST_PERIOD_1_SEC = 1,
+        TIMEHIST_PERIOD_5_SECS = 5,
+        TIMEHIST_PERIOD_15_SECS = 15,
+        TIMEHIST_PERIOD_30_SECS = 30,
+        TIMEHIST_PERIOD_60_SECS = 60
+    }
+
+    /// <summary>
+    /// State of the meter at a time history entry.
+    /// </summary>
+    [Flags]
+    public enum TimeHistoryFlags : ushort
+    {
+        None = 0,
+        ContinuationOfShotValidFlag = 0x1,
+        NonStab = 0x2
+    }
+
+    /// <summary>
+    /// Metrics logged in a time history record, one 16-bit value each in bit order; the octave
+    /// and third-octave metrics take one value per band.
+    /// </summary>
+    [Flags]
+    public enum TimeHistoryMetricFlags : uint
+    {
+        None = 0,
+        [DisplayString("Lp")] Lp = 0x1,
+        [DisplayString("Leq")] Leq = 0x2,
+        [DisplayString("Lmax")] Lmax = 0x4,
+        [DisplayString("Lmin")] Lmin = 0x8,
+        [DisplayString("Lpeak")] Lpeak = 0x10,
+        [DisplayString("Recording Status")] CurrentRecordingStatus = 0x100,
+        [DisplayString("Octave")] ThOctave = 0x200,
+        [DisplayString("Third Octave")] ThThirdOct = 0x400
+    }
+}
