@@ -67,7 +67,7 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 ovrV1Rest = ovrV1Rest.Skip(GetIncrement(ovr.overallData));
 
-                if (ValidateBlock(ovr.obaDataHeader, ovr.obaDataFooter, ovrV1Rest.Take(Marshal.SizeOf(ovr.measurementSettings)), BlockTagSpartan.ObaData, 1))
+                if (ValidateBlock(ovr.obaDataHeader, ovr.obaDataFooter, ovrV1Rest.Take(Marshal.SizeOf(ovr.obaData)), BlockTagSpartan.ObaData, 1))
                 {
                     ObaData48Bins_t obaData = new ObaData48Bins_t();
                     obaData.oba = new DetectorTs_t[SpartanConstants.NumObaAllBins];

@@ -159,7 +159,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
         };
 
         public static readonly PrePostCalSpartan_v2_t PreCal = new PrePostCalSpartan_v2_t { date = StartTime - 60, cal_level = 114f, sensitivity = -26.5f };
-        public static readonly PrePostCalSpartan_v2_t PostCal = new PrePostCalSpartan_v2_t { date = StartTime + 3660, cal_level = 114f, sensitivity = -26.25f, deviation = 0.25f };
+        public static readonly PrePostCalSpartan_v2_t PostCal = new PrePostCalSpartan_v2_t { date = StartTime + 3660, cal_level = 114f, sensitivity = -26.25f, deviation = 0.3f };
 
         /// <summary>
         /// The range block: overload, noise floor, range limits and 821 attributes.
