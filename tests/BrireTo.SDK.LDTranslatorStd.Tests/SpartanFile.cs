@@ -137,7 +137,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
 
         public static byte[] Notes(params string[] notes)
         {
-            return Section("NOTE.LD7", BlockTagSpartan.NOTE, 1,
+            return Section("NOTE", BlockTagSpartan.NOTE, 1,
                 notes.Select(note => Block(BlockTagSpartan.NOTE, 1, System.Text.Encoding.UTF8.GetBytes(note))).ToArray());
         }
 

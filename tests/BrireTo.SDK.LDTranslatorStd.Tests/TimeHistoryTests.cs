@@ -35,7 +35,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
         {
             var sections = new Dictionary<SpartanFileBlock, byte[]>
             {
-                [SpartanFileBlock.TimeHistory] = SpartanFile.Section("TIMEHIST.LD7", BlockTagSpartan.TIME_HISTORY, version, blocks)
+                [SpartanFileBlock.TimeHistory] = SpartanFile.Section("TIMEHIST", BlockTagSpartan.TIME_HISTORY, version, blocks)
             };
             if (overall != null)
             {
@@ -125,7 +125,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
             {
                 [SpartanFileBlock.Notes] = SpartanFile.Notes("[2024-03-05 10:00:02] ^Car pass", "[2024-03-05 10:00:02] ^Horn",
                     "[2024-03-05 12:00:00] ^Too late", "Plain remark"),
-                [SpartanFileBlock.TimeHistory] = SpartanFile.Section("TIMEHIST.LD7", BlockTagSpartan.TIME_HISTORY, 1,
+                [SpartanFileBlock.TimeHistory] = SpartanFile.Section("TIMEHIST", BlockTagSpartan.TIME_HISTORY, 1,
                     Block(T, TimeHistoryMetricFlags.Leq, 0, Enumerable.Range(0, 4).Select(i => new ushort[] { 8000, 0 }).ToArray()))
             };
 
