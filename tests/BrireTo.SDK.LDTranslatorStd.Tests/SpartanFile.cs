@@ -81,7 +81,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
                 {
                     entry = new ManifestEntrySpartan_t
                     {
-                        tag = TagStart + (int)SpartanRecordParser.ManifestTagToBlockTag(section),
+                        tag = (int)section,
                         number = 1,
                         startOffset = offset,
                         length = bytes.Length
