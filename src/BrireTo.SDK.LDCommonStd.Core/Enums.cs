@@ -99,7 +99,6 @@ namespace BrireTo.SDK.LDCommonStd.Core
     {
         Unknown,
         Spartan730,
-        Spartan821,
         Hvm
     }
 
@@ -127,7 +126,6 @@ namespace BrireTo.SDK.LDCommonStd.Core
     [Flags]
     public enum TimeHistoryFlags : ushort
     {
-        None = 0,
         ContinuationOfShotValidFlag = 0x1,
         NonStab = 0x2
     }

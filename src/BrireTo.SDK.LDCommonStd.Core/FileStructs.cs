@@ -81,7 +81,6 @@ namespace BrireTo.SDK.LDCommonStd.Core
         public DeviceString_t Model;
         public DeviceString_t SerialNumber;
         public DeviceString_t FWVersion;
-        public DeviceString_t HWVersion;
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Ansi)]

@@ -48,10 +48,6 @@ namespace BrireTo.SDK.LDCommonStd.Core
             {
                 return MeterType.Spartan730;
             }
-            if (upper.Contains("821"))
-            {
-                return MeterType.Spartan821;
-            }
             return upper.StartsWith("HVM") ? MeterType.Hvm : MeterType.Unknown;
         }
 

@@ -143,7 +143,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
 
         public static readonly DeviceInfoSpartan_t DeviceInfo = new DeviceInfoSpartan_t
         {
-            Model = Text("Spartan 730"), SerialNumber = Text("0012345"), FWVersion = Text("2.10"), HWVersion = Text("B")
+            Model = Text("Spartan 730"), SerialNumber = Text("0012345"), FWVersion = Text("2.10")
         };
 
         public static readonly MeasSettingsSpartan_t MeasSettings = new MeasSettingsSpartan_t

@@ -148,7 +148,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
             Assert.Equal(new[] { "[2024-03-05 10:00:02] View", "Plain", "[2024-03-05 10:00:02] ^View" },
                 SpartanRecordParser.SplitSummaryNote(note, "Spartan 730".GetMeterTypeFromModel()));
             Assert.Equal(new[] { "[2024-03-05 10:00:02] View", "Plain" },
-                SpartanRecordParser.SplitSummaryNote(note, MeterType.Spartan821));
+                SpartanRecordParser.SplitSummaryNote(note, "Spartan 821".GetMeterTypeFromModel()));
         }
     }
 }
