@@ -210,6 +210,11 @@ namespace BrireTo.SDK.LDTranslatorStd
                         }
                     }
                 }
+
+                // The next chunk starts far enough back that a name and tag lying across the
+                // edge of this one fit in it.
+                if (!moreProcessingNeeded && source.Position < source.Length)
+                    source.Seek(-(SpartanConstants.MaxDosFilenameLen + sizeof(int) - 1), SeekOrigin.Current);
             }
 
             return moreProcessingNeeded;

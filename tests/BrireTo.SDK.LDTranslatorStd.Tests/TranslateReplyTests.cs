@@ -92,6 +92,18 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
             Assert.Equal("Spartan 730", rec.Model);
             Assert.Equal(new[] { "Only note" }, rec.Notes);
 
+            // The search starts one byte into the overall section and reads 1024-byte chunks, so
+            // the notes tag lies 4 bytes into its third chunk.
+            byte[] overall = SpartanFile.OverallV8();
+            byte[] onEdge = Patch(SpartanFile.Build(new Dictionary<SpartanFileBlock, byte[]>
+            {
+                [SpartanFileBlock.OverallData] = SpartanFile.Concat(overall, new byte[2040 - overall.Length]),
+                [SpartanFileBlock.Notes] = SpartanFile.Notes("First", "Second")
+            }), m => { m.notesManifestEntry.startOffset -= 5; return m; });
+            rec = SpartanFile.Translate(SpartanFile.Write(onEdge), out reply);
+            Assert.Equal(ServiceResponse.ParseSuccess, reply.Response);
+            Assert.Equal(new[] { "First", "Second" }, rec.Notes);
+
             byte[] missing = Patch(OverallAndNotes(), m =>
             {
                 m.timeHistManifestEntry = m.notesManifestEntry;
