@@ -309,7 +309,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                         {
                             try
                             {
-                                string model = rec.Model.ToString();
+                                string model = rec.Model?.ToString();
                                 // Only entries for the same serial number and model, dated after
                                 // the measurement stop time, are considered. LastOrDefault takes
                                 // the last one in enumeration order.
@@ -328,15 +328,15 @@ namespace BrireTo.SDK.LDTranslatorStd
                                         deviation = cal.Deviation
                                     };
 
-                                    // A record that came from the file is flagged as such. A new
-                                    // one is created when the file had none.
-                                    if (metarec == null) { metarec = new SpartanMetaRecord(); } else { rec.SetFileHadMetaRecordProp(true); }
+                                    // A record that came from the file is flagged as such. When the
+                                    // file had none, the record's own one, holding its notes, is used.
+                                    if (metarec == null) { metarec = rec.MetaRec; } else { rec.SetFileHadMetaRecordProp(true); }
                                     metarec.PostCal = cal;
 
                                     metarec.FileName = rec.FilePath;
                                     // The updated meta record is written back to the source
-                                    // stream, which therefore has to be writable.
-                                    if (source != null)
+                                    // stream when it is writable.
+                                    if (source != null && source.CanWrite)
                                         metarec.WriteToStream(source);
 
                                     rec.MetaRec = metarec;

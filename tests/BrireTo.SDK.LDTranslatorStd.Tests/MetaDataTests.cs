@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BrireTo.SDK.LDCommonStd.Core;
 using BrireTo.SDK.LDCommonStd.MetaData;
 using BrireTo.SDK.LDCommonStd.Services;
@@ -68,6 +69,8 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
 
                 Assert.Equal(ServiceResponse.ParseSuccess, reply.Response);
                 Assert.True(rec.MetaRec.IsReadOnlyFile);
+                Assert.Equal(SpartanFile.StartTime + 7200, rec.PostCal.date);
+                Assert.Equal(SpartanFile.StartTime + 7200, rec.MetaRec.PostCal.CalibrationDate);
                 Assert.Equal(before, File.ReadAllBytes(path));
             }
             finally
@@ -79,7 +82,18 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
         [Fact]
         public void TakesMissingPostCalibrationFromHistoryThenFromMetaRecord()
         {
-            string path = DataFile(withMeta: false, noPostCal: true);
+            string path = SpartanFile.Write(new Dictionary<SpartanFileBlock, byte[]>
+            {
+                [SpartanFileBlock.OverallData] = SpartanFile.OverallV8(BlockTagSpartan.PostCal),
+                [SpartanFileBlock.Notes] = SpartanFile.Notes("[2024-03-05 10:00:01] ^Car pass", "Plain remark", "[2024-03-05 10:00:02] ^Horn", "Shift end"),
+                [SpartanFileBlock.TimeHistory] = SpartanFile.Section("TIMEHIST", BlockTagSpartan.TIME_HISTORY, 1,
+                    TimeHistoryTests.Block(SpartanFile.StartTime, TimeHistoryMetricFlags.Leq, 0, Enumerable.Range(0, 4).Select(i => new ushort[] { 8000, 0 }).ToArray()))
+            });
+            void KeepsNotesAndMarkers(SpartanRecord record)
+            {
+                Assert.Equal("Plain remark" + Environment.NewLine + "Shift end" + Environment.NewLine, record.Note);
+                Assert.Equal(new[] { "Car pass, ^Car pass", "Horn, ^Horn" }, record.MetaRec.MarkersBlock.Markers.Select(marker => marker.Content));
+            }
             uint stop = SpartanFile.OverallData.stopTime;
             CalHistoryAccessor.CalHistory.AddRange(new[]
             {
@@ -93,6 +107,8 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
                 Assert.Equal(114f, rec.PostCal.cal_level);
                 Assert.Equal(6.0206f, rec.PostCal.sensitivity, 3);
                 Assert.Equal(0.1f, rec.PostCal.deviation);
+                Assert.Equal(stop + 120, rec.MetaRec.PostCal.CalibrationDate);
+                KeepsNotesAndMarkers(rec);
             }
             finally
             {
@@ -103,6 +119,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
             Assert.True(again.FileHadMetaRecord);
             Assert.Equal(stop + 120, again.PostCal.date);
             Assert.Equal(6.0206f, again.PostCal.sensitivity, 3);
+            KeepsNotesAndMarkers(again);
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
         /// <summary>
         /// A time history block: its overhead, then each record's 16-bit values in the order given.
         /// </summary>
-        private static byte[] Block(uint timeStamp, TimeHistoryMetricFlags flags, short period, ushort[][] records, bool badCrc = false)
+        internal static byte[] Block(uint timeStamp, TimeHistoryMetricFlags flags, short period, ushort[][] records, bool badCrc = false)
         {
             var overhead = new TimeHistoryBlockOverhead_t
             {
