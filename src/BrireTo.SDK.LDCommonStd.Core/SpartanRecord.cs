@@ -55,7 +55,8 @@ namespace BrireTo.SDK.LDCommonStd.Core
         public IList<X21MetricMeta> MetricMetaMapping { get; set; }
         public TimeHistoryMetricFlags TimeHistoryMetricFlags { get; set; }
         /// <summary>
-        /// Seconds between time history entries; null until a block is read.
+        /// Seconds between time history entries, set by a v2 or v3 time history record; a v1
+        /// time history leaves it null.
         /// </summary>
         public uint? ThPeriod { get; set; }
         public bool UsesTimeHistoryPeriodEnum { get; set; }
