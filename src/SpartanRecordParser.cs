@@ -645,12 +645,11 @@ namespace BrireTo.SDK.LDTranslatorStd
                     }
                 }
                 dateTimeStr = dateTimeStr.Trim();
-                // ParseExact throws when the text does not match the format. The parsed time has
-                // no kind, so ToLocalTime treats it as UTC, and the Unix milliseconds are those of
-                // that UTC instant.
-                unixDateTimeMs = (ulong)new DateTimeOffset(DateTime.ParseExact(dateTimeStr,
-                                                                                dateTimeFormat,
-                                                                                System.Globalization.CultureInfo.InvariantCulture).ToLocalTime()).ToUnixTimeMilliseconds();
+                // Text that does not match the format gives 0, as an undated marker does. The
+                // parsed time has no kind, so ToLocalTime treats it as UTC, and the Unix
+                // milliseconds are those of that UTC instant.
+                if (DateTime.TryParseExact(dateTimeStr, dateTimeFormat, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime dateTime))
+                    unixDateTimeMs = (ulong)new DateTimeOffset(dateTime.ToLocalTime()).ToUnixTimeMilliseconds();
             }
             return unixDateTimeMs;
         }

@@ -124,7 +124,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
             var sections = new Dictionary<SpartanFileBlock, byte[]>
             {
                 [SpartanFileBlock.Notes] = SpartanFile.Notes("[2024-03-05 10:00:02] ^Car pass", "[2024-03-05 10:00:02] ^Horn",
-                    "[2024-03-05 12:00:00] ^Too late", "Plain remark"),
+                    "[2024-03-05 12:00:00] ^Too late", "[Site A] ^Undated", "Plain remark"),
                 [SpartanFileBlock.TimeHistory] = SpartanFile.Section("TIMEHIST", BlockTagSpartan.TIME_HISTORY, 1,
                     Block(T, TimeHistoryMetricFlags.Leq, 0, Enumerable.Range(0, 4).Select(i => new ushort[] { 8000, 0 }).ToArray()))
             };
