@@ -33,6 +33,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                     var header = new BlockHeaderSpartan_t();
                     source.Read(overallBytes, 0, Marshal.SizeOf(header));
                     header = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
+                    var payloadStart = source.Position;
                     switch ((BlockTagSpartan)(header.starttag - 730000000))
                     {
 	                    case BlockTagSpartan.DeviceInfo:
@@ -81,6 +82,10 @@ namespace BrireTo.SDK.LDTranslatorStd
                                 source.Seek(1, SeekOrigin.Current);
                             break;
                     }
+                    // A known block that failed its version or length check was not read: its
+                    // payload and footer are stepped over as an unknown block's are.
+                    if (source.Position == payloadStart && header.length > 0 && header.length < manifestEntry.length)
+                        source.Seek(header.length + Marshal.SizeOf(_overallFile.deviceInfoFooter), SeekOrigin.Current);
                 }
                 if (parseSuccesses >= ExpectedSuccesses)
                     result = ParseResult.Success;

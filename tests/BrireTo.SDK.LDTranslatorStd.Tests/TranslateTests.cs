@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BrireTo.SDK.LDCommonStd.Core;
 using BrireTo.SDK.LDCommonStd.Services;
 using Xunit;
@@ -72,6 +73,17 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
             });
             Assert.Null(SpartanFile.Translate(threeGood, out reply));
             Assert.Equal(ServiceResponse.FatalParseError, reply.Response);
+
+            // An Ln block of an older version is stepped over whole; the blocks after it still count.
+            byte[] oldLn = SpartanFile.OverallV8();
+            byte[] lnTag = BitConverter.GetBytes(SpartanFile.TagStart + (int)BlockTagSpartan.LnData);
+            int lnStart = Enumerable.Range(0, oldLn.Length).First(i => oldLn.Skip(i).Take(sizeof(int)).SequenceEqual(lnTag));
+            BitConverter.GetBytes(0).CopyTo(oldLn, lnStart + sizeof(int));
+            rec = SpartanFile.Translate(SpartanFile.Write(new Dictionary<SpartanFileBlock, byte[]> { [SpartanFileBlock.OverallData] = oldLn }), out reply);
+            Assert.Equal(ServiceResponse.ParseSuccess, reply.Response);
+            Assert.Equal(0f, rec.LnData.l90);
+            Assert.Equal(88.5f, rec.DailyNoise.dose);
+            Assert.Equal(SpartanFile.PostCal, rec.PostCal);
         }
     }
 }
