@@ -176,10 +176,10 @@ namespace BrireTo.SDK.LDTranslatorStd
             switch (units)
             {
                 case HvmUnits.FPS:
-                    floatVal = (floatVal / (float)100);
+                    floatVal = floatVal * (float)9.80665f / (float)32.174f;
                     break;
                 case HvmUnits.G:
-                    floatVal = floatVal * (float)9.80665f / (float)32.174f;
+                    floatVal = floatVal * (float)9.80665f;
                     break;
                 case HvmUnits.IPS:
                     floatVal = floatVal / (float)39.3701;

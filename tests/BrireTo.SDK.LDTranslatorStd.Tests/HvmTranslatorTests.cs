@@ -81,8 +81,8 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
             translator.FromMps2(2e9f, rec, ticks);
             Assert.Equal(new DateTime(ticks), Assert.Single(rec.Overloads));
 
-            Assert.Equal(1f, translator.ToMpss(100f, ReferenceLevel.OnePicoPascal, HvmUnits.FPS), 5);
-            Assert.Equal(9.80665f, translator.ToMpss(32.174f, ReferenceLevel.OnePicoPascal, HvmUnits.G), 5);
+            Assert.Equal(0.3048f, translator.ToMpss(1f, ReferenceLevel.OnePicoPascal, HvmUnits.FPS), 5);
+            Assert.Equal(9.80665f, translator.ToMpss(1f, ReferenceLevel.OnePicoPascal, HvmUnits.G), 5);
             Assert.Equal(1f, translator.ToMpss(39.3701f, ReferenceLevel.OnePicoPascal, HvmUnits.IPS), 5);
             Assert.Equal(1f, translator.ToMpss(120f, ReferenceLevel.OnePicoPascal, HvmUnits.dB), 4);
             Assert.Equal(1f, translator.ToMpss(100f, ReferenceLevel.TenPicoPascal, HvmUnits.dB), 4);
