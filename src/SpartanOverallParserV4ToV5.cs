@@ -8,7 +8,7 @@ using BrireTo.SDK.LDTranslatorStd.Utilities;
 
 namespace BrireTo.SDK.LDTranslatorStd
 {
-    [FileVersion(Version = SpartanFileBlockVersion.Version4)]
+    [FileVersion(Version = SpartanFileBlockVersion.V4)]
     [FileSection(Section = SpartanFileBlock.Overall)]
     public class SpartanOverallParserV4 : SpartanRecordParser
     {
@@ -193,7 +193,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         }
     }
 
-    [FileVersion(Version = SpartanFileBlockVersion.Version5)]
+    [FileVersion(Version = SpartanFileBlockVersion.V5)]
     [FileSection(Section = SpartanFileBlock.Overall)]
     public class SpartanOverallParserV5 : SpartanRecordParser
     {

@@ -10,7 +10,7 @@ using BrireTo.SDK.LDTranslatorStd.Utilities;
 
 namespace BrireTo.SDK.LDTranslatorStd
 {
-    [FileVersion( Version = SpartanFileBlockVersion.SpartanOverallDataParser_V8 )]
+    [FileVersion( Version = SpartanFileBlockVersion.V8 )]
     [FileSection(Section = SpartanFileBlock.SpartanOverallDataBlock)]
     public partial class SpartanOverallParserV8 : SpartanRecordParser
     {

@@ -375,7 +375,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                     if (manifestEntry.startOffset >= 0 && manifestEntry.startOffset < source.Length)
                     {
                         bool foundFileheader = false;
-                        SpartanFileBlockVersion version = SpartanFileBlockVersion.v0;
+                        SpartanFileBlockVersion version = SpartanFileBlockVersion.V0;
 
                         //See if the file/block header exists at the indicate offset
                         source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);

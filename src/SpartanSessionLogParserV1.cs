@@ -13,7 +13,7 @@ namespace BrireTo.SDK.LDTranslatorStd
     /// entries until the payload is used up.
     /// </summary>
     [FileSection(Section = SpartanFileBlock.SessionLog)]
-    [FileVersion(Version = SpartanFileBlockVersion.Version1)]
+    [FileVersion(Version = SpartanFileBlockVersion.V1)]
     public class SpartanSessionLogParserV1 : SpartanRecordParser
     {
         public override ParseResult Parse(Stream source, SpartanFileBlockVersion blockVersion,

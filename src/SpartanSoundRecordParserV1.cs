@@ -13,7 +13,7 @@ namespace BrireTo.SDK.LDTranslatorStd
     /// block header and footer.
     /// </summary>
     [FileSection(Section = SpartanFileBlock.SoundRecord)]
-    [FileVersion(Version = SpartanFileBlockVersion.Version1)]
+    [FileVersion(Version = SpartanFileBlockVersion.V1)]
     public class SpartanSoundRecordParserV1 : SpartanRecordParser
     {
         public override ParseResult Parse(Stream source, SpartanFileBlockVersion blockVersion,

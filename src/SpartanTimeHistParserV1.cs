@@ -11,7 +11,7 @@ using BrireTo.SDK.LDTranslatorStd.Utilities;
 namespace BrireTo.SDK.LDTranslatorStd
 {
     [FileSection(Section = SpartanFileBlock.TimeHist)]
-    [FileVersion(Version = SpartanFileBlockVersion.Version1)]
+    [FileVersion(Version = SpartanFileBlockVersion.V1)]
     public class SpartanTimeHistParserV1 : SpartanRecordParser
     {
         /// <summary>
@@ -103,7 +103,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                                         0,
                                         0,
                                         0,
-                                        false, SpartanFileBlockVersion.Version1);
+                                        false, SpartanFileBlockVersion.V1);
                                 dosRecord.MetricMetaMapping = metricMeta;
                             }
 

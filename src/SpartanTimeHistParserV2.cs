@@ -11,7 +11,7 @@ using BrireTo.SDK.LDTranslatorStd.Utilities;
 namespace BrireTo.SDK.LDTranslatorStd
 {
     [FileSection(Section = SpartanFileBlock.TimeHist)]
-    [FileVersion(Version = SpartanFileBlockVersion.Version2)]
+    [FileVersion(Version = SpartanFileBlockVersion.V2)]
     public class SpartanTimeHistParserV2 : SpartanRecordParser
     {
         /// <summary>
@@ -97,7 +97,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                                         0,
                                         0,
                                         0,
-                                        false, SpartanFileBlockVersion.Version2);
+                                        false, SpartanFileBlockVersion.V2);
                                 dosRecord.MetricMetaMapping = metricMeta;
                             }
 

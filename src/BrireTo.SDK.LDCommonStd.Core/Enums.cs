@@ -67,19 +67,15 @@ namespace BrireTo.SDK.LDCommonStd.Core
 
     public enum SpartanFileBlockVersion
     {
-        v0 = 0,
-        Version1 = 1,
-        V1 = Version1,
-        v1 = Version1,
-        Version2 = 2,
-        v2 = Version2,
-        v3 = 3,
-        V3 = v3,
-        Version4 = 4,
-        Version5 = 5,
+        V0 = 0,
+        V1 = 1,
+        V2 = 2,
+        V3 = 3,
+        V4 = 4,
+        V5 = 5,
         V6 = 6,
         V7 = 7,
-        SpartanOverallDataParser_V8 = 8
+        V8 = 8
     }
 
     /// <summary>
