@@ -8,7 +8,7 @@ using BrireTo.SDK.LDTranslatorStd.Utilities;
 
 namespace BrireTo.SDK.LDTranslatorStd
 {
-    [FileSectionAttribute(Section = SpartanFileBlock.MeasHist), FileVersionAttribute(Version = SpartanFileBlockVersion.V2)]
+    [FileSectionAttribute(Section = SpartanFileBlock.MeasurementHistory), FileVersionAttribute(Version = SpartanFileBlockVersion.V2)]
     public class SpartanMeasHistParserV2 : SpartanRecordParser
     {
         /// <summary>

@@ -21,7 +21,7 @@ namespace BrireTo.SDK.LDTranslatorStd
     /// info note in the metadata.
     /// </summary>
     [FileVersion(Version = SpartanFileBlockVersion.V1)]
-    [FileSection(Section = SpartanFileBlock.Note)]
+    [FileSection(Section = SpartanFileBlock.Notes)]
     public class SpartanNoteParserV1 : SpartanRecordParser
     {
         public override ParseResult Parse(Stream source, SpartanFileBlockVersion blockVersion,

@@ -9,7 +9,7 @@ using BrireTo.SDK.LDTranslatorStd.Utilities;
 
 namespace BrireTo.SDK.LDTranslatorStd
 {
-    [FileSectionAttribute(Section = SpartanFileBlock.Overall), FileVersionAttribute(Version = SpartanFileBlockVersion.V1)]
+    [FileSectionAttribute(Section = SpartanFileBlock.OverallData), FileVersionAttribute(Version = SpartanFileBlockVersion.V1)]
     public class SpartanOverallParserV1 : SpartanRecordParser
     {
         /// <summary>
@@ -118,7 +118,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         }
     }
 
-    [FileSectionAttribute(Section = SpartanFileBlock.Overall), FileVersionAttribute(Version = SpartanFileBlockVersion.V2)]
+    [FileSectionAttribute(Section = SpartanFileBlock.OverallData), FileVersionAttribute(Version = SpartanFileBlockVersion.V2)]
     public class SpartanOverallParserV2 : SpartanRecordParser
     {
         /// <summary>
@@ -254,7 +254,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         }
     }
 
-    [FileSectionAttribute(Section = SpartanFileBlock.Overall), FileVersionAttribute(Version = SpartanFileBlockVersion.V3)]
+    [FileSectionAttribute(Section = SpartanFileBlock.OverallData), FileVersionAttribute(Version = SpartanFileBlockVersion.V3)]
     public class SpartanOverallParserV3 : SpartanRecordParser
     {
         public override ParseResult Parse(System.IO.Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)

@@ -9,7 +9,7 @@ using BrireTo.SDK.LDTranslatorStd.Utilities;
 namespace BrireTo.SDK.LDTranslatorStd
 {
     [FileVersion(Version = SpartanFileBlockVersion.V4)]
-    [FileSection(Section = SpartanFileBlock.Overall)]
+    [FileSection(Section = SpartanFileBlock.OverallData)]
     public class SpartanOverallParserV4 : SpartanRecordParser
     {
         public override ParseResult Parse(Stream source, SpartanFileBlockVersion blockVersion,
@@ -194,7 +194,7 @@ namespace BrireTo.SDK.LDTranslatorStd
     }
 
     [FileVersion(Version = SpartanFileBlockVersion.V5)]
-    [FileSection(Section = SpartanFileBlock.Overall)]
+    [FileSection(Section = SpartanFileBlock.OverallData)]
     public class SpartanOverallParserV5 : SpartanRecordParser
     {
         public override ParseResult Parse(Stream source, SpartanFileBlockVersion blockVersion,

@@ -13,7 +13,7 @@ namespace BrireTo.SDK.LDTranslatorStd
     /// Parses the overall-results section in its V6 layout: eight tagged blocks, each with a
     /// header, a body and a footer, laid out back to back after a file header.
     /// </summary>
-    [FileSection(Section = SpartanFileBlock.OverallNotes)]
+    [FileSection(Section = SpartanFileBlock.OverallData)]
     [FileVersion(Version = SpartanFileBlockVersion.V6)]
     public class SpartanOverallParserV6 : SpartanRecordParser
     {

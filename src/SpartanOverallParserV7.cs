@@ -12,7 +12,7 @@ namespace BrireTo.SDK.LDTranslatorStd
     /// Parses the V7 layout of the overall-results section. The block sequence and checks match V6,
     /// but the calibration blocks are stored directly in the record's own type.
     /// </summary>
-    [FileSection(Section = SpartanFileBlock.OverallNotes)]
+    [FileSection(Section = SpartanFileBlock.OverallData)]
     [FileVersion(Version = SpartanFileBlockVersion.V7)]
     public class SpartanOverallParserV7 : SpartanRecordParser
     {

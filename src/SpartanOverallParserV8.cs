@@ -11,7 +11,7 @@ using BrireTo.SDK.LDTranslatorStd.Utilities;
 namespace BrireTo.SDK.LDTranslatorStd
 {
     [FileVersion( Version = SpartanFileBlockVersion.V8 )]
-    [FileSection(Section = SpartanFileBlock.SpartanOverallDataBlock)]
+    [FileSection(Section = SpartanFileBlock.OverallData)]
     public partial class SpartanOverallParserV8 : SpartanRecordParser
     {
         protected OverallDataFileSpartan_t _overallFile;

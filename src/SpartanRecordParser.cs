@@ -105,15 +105,15 @@ namespace BrireTo.SDK.LDTranslatorStd
             {
                 case SpartanFileBlock.OverallData:
                     retVal = BlockTagSpartan.METER_SETTINGS; break;
-                case SpartanFileBlock.StopLog:
+                case SpartanFileBlock.SessionLog:
                     retVal = BlockTagSpartan.STOP_LOG; break;
                 case SpartanFileBlock.Notes:
                     retVal = BlockTagSpartan.NOTE; break;
                 case SpartanFileBlock.TimeHistory:
                     retVal = BlockTagSpartan.TIME_HISTORY; break;
-                case SpartanFileBlock.SampleRecord:
+                case SpartanFileBlock.SoundRecord:
                     retVal = BlockTagSpartan.SREC; break;
-                case SpartanFileBlock.MeasurementData:
+                case SpartanFileBlock.MeasurementHistory:
                     retVal = BlockTagSpartan.MEAS; break;
             }
 
@@ -127,15 +127,15 @@ namespace BrireTo.SDK.LDTranslatorStd
             {
                 case SpartanFileBlock.OverallData:
                     name = ""; break;
-                case SpartanFileBlock.StopLog:
+                case SpartanFileBlock.SessionLog:
                     name = "SLOG"; break;
                 case SpartanFileBlock.Notes:
                     name = "NOTE"; break;
                 case SpartanFileBlock.TimeHistory:
                     name = "TIMEHIST"; break;
-                case SpartanFileBlock.SampleRecord:
+                case SpartanFileBlock.SoundRecord:
                     name = "SREC"; break;
-                case SpartanFileBlock.MeasurementData:
+                case SpartanFileBlock.MeasurementHistory:
                     name = "Meas"; break;
             }
 

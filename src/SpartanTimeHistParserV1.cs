@@ -10,7 +10,7 @@ using BrireTo.SDK.LDTranslatorStd.Utilities;
 
 namespace BrireTo.SDK.LDTranslatorStd
 {
-    [FileSection(Section = SpartanFileBlock.TimeHist)]
+    [FileSection(Section = SpartanFileBlock.TimeHistory)]
     [FileVersion(Version = SpartanFileBlockVersion.V1)]
     public class SpartanTimeHistParserV1 : SpartanRecordParser
     {
@@ -155,7 +155,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                         // is found, parsing stops.
                         retval = ParseResult.ParseError;
                         // if you are able to locate the next block, great, else - quit
-                        if (PanicInTheParser((int)source.Position, SpartanFileBlock.TimeHist, source, ref manifestEntry))
+                        if (PanicInTheParser((int)source.Position, SpartanFileBlock.TimeHistory, source, ref manifestEntry))
                             source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
                         else
                             break;

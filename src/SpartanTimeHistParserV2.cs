@@ -10,7 +10,7 @@ using BrireTo.SDK.LDTranslatorStd.Utilities;
 
 namespace BrireTo.SDK.LDTranslatorStd
 {
-    [FileSection(Section = SpartanFileBlock.TimeHist)]
+    [FileSection(Section = SpartanFileBlock.TimeHistory)]
     [FileVersion(Version = SpartanFileBlockVersion.V2)]
     public class SpartanTimeHistParserV2 : SpartanRecordParser
     {
@@ -160,7 +160,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                         // there probably isn't any more block data in this stream
                         retval = ParseResult.ParseError;
                         // if you are able to locate the next block, great, else - quit
-                        if (PanicInTheParser((int)source.Position, SpartanFileBlock.TimeHist, source, ref manifestEntry))
+                        if (PanicInTheParser((int)source.Position, SpartanFileBlock.TimeHistory, source, ref manifestEntry))
                             source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
                         else
                             break;

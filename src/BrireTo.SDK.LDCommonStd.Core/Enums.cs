@@ -49,19 +49,11 @@ namespace BrireTo.SDK.LDCommonStd.Core
     public enum SpartanFileBlock
     {
         OverallData = 1,
-        Overall = OverallData,
-        SpartanOverallDataBlock = OverallData,
-        OverallNotes = OverallData,
-        StopLog = 2,
-        SessionLog = StopLog,
+        SessionLog = 2,
         Notes = 4,
-        Note = Notes,
         TimeHistory = 8,
-        TimeHist = TimeHistory,
-        SampleRecord = 16,
-        SoundRecord = SampleRecord,
-        MeasurementData = 32,
-        MeasHist = MeasurementData,
+        SoundRecord = 16,
+        MeasurementHistory = 32,
         AnyBlock = 63
     }
 

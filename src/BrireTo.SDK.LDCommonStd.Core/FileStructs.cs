@@ -52,15 +52,15 @@ namespace BrireTo.SDK.LDCommonStd.Core
         public FileInfoHeaderSpartan_t manifestHeader;
         [FileSection(Section = SpartanFileBlock.OverallData)]
         public ManifestEntrySpartan_t overallManifestEntry;
-        [FileSection(Section = SpartanFileBlock.StopLog)]
+        [FileSection(Section = SpartanFileBlock.SessionLog)]
         public ManifestEntrySpartan_t sessionLogManifestEntry;
         [FileSection(Section = SpartanFileBlock.Notes)]
         public ManifestEntrySpartan_t notesManifestEntry;
         [FileSection(Section = SpartanFileBlock.TimeHistory)]
         public ManifestEntrySpartan_t timeHistManifestEntry;
-        [FileSection(Section = SpartanFileBlock.SampleRecord)]
+        [FileSection(Section = SpartanFileBlock.SoundRecord)]
         public ManifestEntrySpartan_t soundRecordManifestEntry;
-        [FileSection(Section = SpartanFileBlock.MeasurementData)]
+        [FileSection(Section = SpartanFileBlock.MeasurementHistory)]
         public ManifestEntrySpartan_t measHistManifestEntry;
         public BlockFooterSpartan_t blockFooter;
     }

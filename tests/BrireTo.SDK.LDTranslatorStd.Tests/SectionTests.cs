@@ -52,7 +52,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
         [Fact]
         public void ReadsSessionLog()
         {
-            SpartanRecord rec = Translate(SpartanFileBlock.StopLog, SessionLog(), out ServiceReply reply);
+            SpartanRecord rec = Translate(SpartanFileBlock.SessionLog, SessionLog(), out ServiceReply reply);
 
             Assert.Equal(ServiceResponse.ParseSuccess, reply.Response);
             Assert.Equal(LogEntries, rec.SessionLog);
@@ -61,7 +61,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
         [Fact]
         public void ReadsSessionLogWhoseCrcIsWrong()
         {
-            SpartanRecord rec = Translate(SpartanFileBlock.StopLog, SessionLog(badCrc: true), out ServiceReply reply);
+            SpartanRecord rec = Translate(SpartanFileBlock.SessionLog, SessionLog(badCrc: true), out ServiceReply reply);
 
             Assert.Equal(ServiceResponse.ParseSuccess, reply.Response);
             Assert.Equal(LogEntries, rec.SessionLog.Take(3));
@@ -72,7 +72,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
         {
             string path = SpartanFile.Write(new Dictionary<SpartanFileBlock, byte[]>
             {
-                [SpartanFileBlock.SampleRecord] = SpartanFile.Concat(Recording(100), Recording(37))
+                [SpartanFileBlock.SoundRecord] = SpartanFile.Concat(Recording(100), Recording(37))
             });
             SpartanRecord translated = SpartanFile.Translate(path, out ServiceReply reply);
             Assert.Equal(ServiceResponse.ParseSuccess, reply.Response);
@@ -93,7 +93,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
         [Fact]
         public void LeavesNullForRecordingWithBadHeader()
         {
-            SpartanRecord rec = Translate(SpartanFileBlock.SampleRecord, SpartanFile.Concat(Recording(100, badHeader: true), Recording(37)), out ServiceReply reply);
+            SpartanRecord rec = Translate(SpartanFileBlock.SoundRecord, SpartanFile.Concat(Recording(100, badHeader: true), Recording(37)), out ServiceReply reply);
 
             Assert.Equal(ServiceResponse.ParseError, reply.Response);
             Assert.Null(rec.SoundRecords[0]);
@@ -103,7 +103,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
         [Fact]
         public void ReadsMeasurementHistory()
         {
-            SpartanRecord rec = Translate(SpartanFileBlock.MeasurementData, MeasHistory(), out ServiceReply reply);
+            SpartanRecord rec = Translate(SpartanFileBlock.MeasurementHistory, MeasHistory(), out ServiceReply reply);
 
             Assert.Equal(ServiceResponse.ParseSuccess, reply.Response);
             Assert.Equal(new[] { T, T + 900 }, rec.Intervals.Select(interval => interval.StartTime));
@@ -116,7 +116,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
         [Fact]
         public void DropsIntervalWithBadCrc()
         {
-            SpartanRecord rec = Translate(SpartanFileBlock.MeasurementData, MeasHistory(badInterval: 0), out ServiceReply reply);
+            SpartanRecord rec = Translate(SpartanFileBlock.MeasurementHistory, MeasHistory(badInterval: 0), out ServiceReply reply);
 
             Assert.Equal(ServiceResponse.ParseError, reply.Response);
             Assert.Equal(84f, Assert.Single(rec.Intervals).Leq);

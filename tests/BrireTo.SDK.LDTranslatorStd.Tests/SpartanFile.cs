@@ -21,8 +21,8 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
 
         private static readonly SpartanFileBlock[] ManifestOrder =
         {
-            SpartanFileBlock.OverallData, SpartanFileBlock.StopLog, SpartanFileBlock.Notes,
-            SpartanFileBlock.TimeHistory, SpartanFileBlock.SampleRecord, SpartanFileBlock.MeasurementData
+            SpartanFileBlock.OverallData, SpartanFileBlock.SessionLog, SpartanFileBlock.Notes,
+            SpartanFileBlock.TimeHistory, SpartanFileBlock.SoundRecord, SpartanFileBlock.MeasurementHistory
         };
 
         public static byte[] Bytes<T>(T value) where T : struct
