@@ -30,8 +30,8 @@ namespace BrireTo.SDK.LDTranslatorStd
                 source.Seek((long) manifestEntry.startOffset, System.IO.SeekOrigin.Begin);
                 long measHistEndOffset = manifestEntry.startOffset + (long) manifestEntry.length;
                 FileInfoHeaderSpartan_t fileInfo = source.ReadStruct<FileInfoHeaderSpartan_t>();
-                int measHistFileTag = 730000000 + (int) BlockTagSpartan.MeasHist;
-                int measHistEndTag = (int) BlockTagSpartan.MeasHist - 730000000;
+                int measHistFileTag = 730000000 + (int) BlockTagSpartan.MeasurementHistory;
+                int measHistEndTag = (int) BlockTagSpartan.MeasurementHistory - 730000000;
 
                 if (fileInfo.tag == measHistFileTag)
                 {
@@ -58,7 +58,7 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                         MeasHistSpartan_t measRec = new MeasHistSpartan_t();
                         measRec.measRecordHeader = source.ReadStruct<BlockHeaderSpartan_t>();
-                        goodRecord = VerifyBlockHeader(measRec.measRecordHeader, rec, BlockTagSpartan.MeasHist);
+                        goodRecord = VerifyBlockHeader(measRec.measRecordHeader, rec, BlockTagSpartan.MeasurementHistory);
 
                         if (goodRecord)
                         {

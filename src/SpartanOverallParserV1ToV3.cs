@@ -43,7 +43,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var ovrV1Rest = overallDataBytes.Skip(Marshal.SizeOf<FileInfoHeaderSpartan_t>(ovr.fileHeader) + Marshal.SizeOf<BlockHeaderSpartan_t>());
                 int rest = Marshal.SizeOf<FileInfoHeaderSpartan_t>(ovr.fileHeader) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.systemSettingsHeader);
 
-                if (ValidateBlock(ovr.systemSettingsHeader, ovr.systemSettingsFooter, ovrV1Rest.Take(Marshal.SizeOf(ovr.systemSettings)), BlockTagSpartan.SysSettings, 2))
+                if (ValidateBlock(ovr.systemSettingsHeader, ovr.systemSettingsFooter, ovrV1Rest.Take(Marshal.SizeOf(ovr.systemSettings)), BlockTagSpartan.SystemSettings, 2))
                 {
                     rec.SysSettings = ovr.systemSettings;
                     successes++;
@@ -51,7 +51,7 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 ovrV1Rest = ovrV1Rest.Skip(GetIncrement(ovr.systemSettings));
 
-                if (ValidateBlock(ovr.measurementSettingsHeader, ovr.measurementSettingsFooter, ovrV1Rest.Take(Marshal.SizeOf(ovr.measurementSettings)), BlockTagSpartan.MeasSettings, 1))
+                if (ValidateBlock(ovr.measurementSettingsHeader, ovr.measurementSettingsFooter, ovrV1Rest.Take(Marshal.SizeOf(ovr.measurementSettings)), BlockTagSpartan.MeasurementSettings, 1))
                 {
                     rec.MeasSettings = ovr.measurementSettings;
                     successes++;
@@ -162,8 +162,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 rest += Marshal.SizeOf<DeviceInfoSpartanV1_t>(ovr.deviceInfo) + Marshal.SizeOf<BlockFooterSpartan_t>(ovr.deviceInfoFooter) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.systemSettingsHeader);
 
-                if (ovr.systemSettingsHeader.starttag == 730000000 + (int) BlockTagSpartan.SysSettings &&
-                    ovr.systemSettingsFooter.endtag == (int) BlockTagSpartan.SysSettings - 730000000 &&
+                if (ovr.systemSettingsHeader.starttag == 730000000 + (int) BlockTagSpartan.SystemSettings &&
+                    ovr.systemSettingsFooter.endtag == (int) BlockTagSpartan.SystemSettings - 730000000 &&
                     ovr.systemSettingsHeader.ver == 2 &&
                     ovr.systemSettingsHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<SysSettingsSpartanNoAdmin_t>(ovr.systemSettings)) == ovr.systemSettingsFooter.crc)
@@ -175,8 +175,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 rest += Marshal.SizeOf<SysSettingsSpartanNoAdmin_t>(ovr.systemSettings) + Marshal.SizeOf<BlockFooterSpartan_t>(ovr.systemSettingsFooter) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.measurementSettingsHeader);
 
-                if (ovr.measurementSettingsHeader.starttag == 730000000 + (int) BlockTagSpartan.MeasSettings &&
-                    ovr.measurementSettingsFooter.endtag == (int) BlockTagSpartan.MeasSettings - 730000000 &&
+                if (ovr.measurementSettingsHeader.starttag == 730000000 + (int) BlockTagSpartan.MeasurementSettings &&
+                    ovr.measurementSettingsFooter.endtag == (int) BlockTagSpartan.MeasurementSettings - 730000000 &&
                     ovr.measurementSettingsHeader.ver == 1 &&
                     ovr.measurementSettingsHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<MeasSettingsSpartanV1_t>(ovr.measurementSettings)) == ovr.measurementSettingsFooter.crc)
@@ -290,8 +290,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 rest += Marshal.SizeOf<DeviceInfoSpartanV1_t>(ovr.deviceInfo) + Marshal.SizeOf<BlockFooterSpartan_t>(ovr.deviceInfoFooter) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.systemSettingsHeader);
                 
-                if (ovr.systemSettingsHeader.starttag == 730000000 + (int)BlockTagSpartan.SysSettings &&
-                    ovr.systemSettingsFooter.endtag == (int)BlockTagSpartan.SysSettings - 730000000 &&
+                if (ovr.systemSettingsHeader.starttag == 730000000 + (int)BlockTagSpartan.SystemSettings &&
+                    ovr.systemSettingsFooter.endtag == (int)BlockTagSpartan.SystemSettings - 730000000 &&
                     ovr.systemSettingsHeader.ver == 2 &&
                     ovr.systemSettingsHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<SysSettingsSpartanNoAdmin_t>(ovr.systemSettings)) == ovr.systemSettingsFooter.crc)
@@ -303,8 +303,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 rest += Marshal.SizeOf<SysSettingsSpartanNoAdmin_t>(ovr.systemSettings) + Marshal.SizeOf<BlockFooterSpartan_t>(ovr.systemSettingsFooter) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.measurementSettingsHeader);
                 
-                if (ovr.measurementSettingsHeader.starttag == 730000000 + (int)BlockTagSpartan.MeasSettings &&
-                    ovr.measurementSettingsFooter.endtag == (int)BlockTagSpartan.MeasSettings - 730000000 &&
+                if (ovr.measurementSettingsHeader.starttag == 730000000 + (int)BlockTagSpartan.MeasurementSettings &&
+                    ovr.measurementSettingsFooter.endtag == (int)BlockTagSpartan.MeasurementSettings - 730000000 &&
                     ovr.measurementSettingsHeader.ver == 2 &&
                     ovr.measurementSettingsHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<MeasSettingsSpartanV2_t>(ovr.measurementSettings)) == ovr.measurementSettingsFooter.crc)

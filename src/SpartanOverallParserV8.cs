@@ -45,10 +45,10 @@ namespace BrireTo.SDK.LDTranslatorStd
                     	case BlockTagSpartan.MeasurementSettings:
 	                        parseSuccesses = ParseMeasSettings(source, dataRec, overallBytes, parseSuccesses);
 	                        break;
-                        case BlockTagSpartan.NoiseData:
+                        case BlockTagSpartan.OverallData:
 	                        parseSuccesses = ParseOverallData(source, dataRec, overallBytes, parseSuccesses);
 	                        break;
-                        case BlockTagSpartan.Oba:
+                        case BlockTagSpartan.ObaData:
 	                        parseSuccesses = ParseOba(source, dataRec, overallBytes, parseSuccesses);
 	                        break;
                         case BlockTagSpartan.Excd:
@@ -372,7 +372,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParseOba(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.obaDataHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.obaDataHeader.starttag == 730000000 + (int)BlockTagSpartan.Oba
+            if (_overallFile.obaDataHeader.starttag == 730000000 + (int)BlockTagSpartan.ObaData
                     && _overallFile.obaDataHeader.ver >= SpartanConstants.ObaDataVersion
                     && _overallFile.obaDataHeader.length > 0
                     && _overallFile.obaDataHeader.length <= overallBytes.Length)
@@ -382,7 +382,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var calcCrc = Crc.Crc16(0, overallBytes, 0, _overallFile.obaDataHeader.length);
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.obaDataFooter));
                 _overallFile.obaDataFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.obaDataFooter.crc && _overallFile.obaDataFooter.endtag == (int)BlockTagSpartan.Oba - 730000000)
+                if (calcCrc == _overallFile.obaDataFooter.crc && _overallFile.obaDataFooter.endtag == (int)BlockTagSpartan.ObaData - 730000000)
                 {
                     dataRec.ObaData = _overallFile.obaData;
                     parseSuccesses++;
@@ -395,7 +395,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParseOverallData(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.overallDataHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.overallDataHeader.starttag == 730000000 + (int)BlockTagSpartan.NoiseData
+            if (_overallFile.overallDataHeader.starttag == 730000000 + (int)BlockTagSpartan.OverallData
                     && _overallFile.overallDataHeader.ver >= SpartanConstants.OverallDataVersion
                     && _overallFile.overallDataHeader.length > 0
                     && _overallFile.overallDataHeader.length <= overallBytes.Length)
@@ -405,7 +405,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var calcCrc = Crc.Crc16(0, overallBytes, 0, _overallFile.overallDataHeader.length);
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.overallDataFooter));
                 _overallFile.overallDataFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.overallDataFooter.crc && _overallFile.overallDataFooter.endtag == (int)BlockTagSpartan.NoiseData - 730000000)
+                if (calcCrc == _overallFile.overallDataFooter.crc && _overallFile.overallDataFooter.endtag == (int)BlockTagSpartan.OverallData - 730000000)
                 {
                     dataRec.OverallData = _overallFile.overallData;
                     parseSuccesses++;

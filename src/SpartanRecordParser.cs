@@ -100,21 +100,21 @@ namespace BrireTo.SDK.LDTranslatorStd
         /// <returns></returns>
         public static BlockTagSpartan ManifestTagToBlockTag(SpartanFileBlock manifestTag)
         {
-            BlockTagSpartan retVal = BlockTagSpartan.METER_SETTINGS;
+            BlockTagSpartan retVal = BlockTagSpartan.MeterSettings;
             switch (manifestTag)
             {
                 case SpartanFileBlock.OverallData:
-                    retVal = BlockTagSpartan.METER_SETTINGS; break;
+                    retVal = BlockTagSpartan.MeterSettings; break;
                 case SpartanFileBlock.SessionLog:
-                    retVal = BlockTagSpartan.STOP_LOG; break;
+                    retVal = BlockTagSpartan.SessionLog; break;
                 case SpartanFileBlock.Notes:
-                    retVal = BlockTagSpartan.NOTE; break;
+                    retVal = BlockTagSpartan.Note; break;
                 case SpartanFileBlock.TimeHistory:
-                    retVal = BlockTagSpartan.TIME_HISTORY; break;
+                    retVal = BlockTagSpartan.TimeHistory; break;
                 case SpartanFileBlock.SoundRecord:
-                    retVal = BlockTagSpartan.SREC; break;
+                    retVal = BlockTagSpartan.SoundRecord; break;
                 case SpartanFileBlock.MeasurementHistory:
-                    retVal = BlockTagSpartan.MEAS; break;
+                    retVal = BlockTagSpartan.MeasurementHistory; break;
             }
 
             return retVal;

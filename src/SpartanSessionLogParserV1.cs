@@ -47,7 +47,7 @@ namespace BrireTo.SDK.LDTranslatorStd
 
             // VERIFY BLOCK HEADER
             var blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
-            if (!VerifyBlockHeader(blockHeader, dosRecord, BlockTagSpartan.SPARTAN_BLK_SESSIONLOG))
+            if (!VerifyBlockHeader(blockHeader, dosRecord, BlockTagSpartan.SessionLog))
             {
                 retval = ParseResult.ParseError;
                 return retval;

@@ -36,7 +36,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 #region Sound Record Block Parser
 
                 var blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
-                if (VerifyBlockHeader(blockHeader, dosRecord, BlockTagSpartan.SPARTAN_BLK_SOUNDRECORD))
+                if (VerifyBlockHeader(blockHeader, dosRecord, BlockTagSpartan.SoundRecord))
                 {
                     var sectionStart = source.Position;
                     long dataLength = blockHeader.length;

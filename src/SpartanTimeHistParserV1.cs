@@ -52,7 +52,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 hasHeader = true;
             }
             // OLD FORMAT SENDS BLOCK HEADER BUT NO FILE HEADER
-            else if (VerifyBlockHeader(blockHeader, dosRecord, BlockTagSpartan.SPARTAN_BLK_TIMEHIST))
+            else if (VerifyBlockHeader(blockHeader, dosRecord, BlockTagSpartan.TimeHistory))
             {
                 // Older files start straight with a block header; a note is added and the stream
                 // goes back so the loop reads that header again.
@@ -60,7 +60,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 // Note that header is missing
                 dosRecord.Notes.Add(
                     string.Format(Resources.GIDS_ERROR_BAD_HEADER,
-                        BlockTagSpartan.SPARTAN_BLK_TIMEHIST.GetLocalizedDisplayString() + " File Header",
+                        BlockTagSpartan.TimeHistory.GetLocalizedDisplayString() + " File Header",
                         ((BlockTagSpartan)(blockHeader.starttag - 730000000))
                         .GetLocalizedDisplayString() +
                         " Block Header"));
@@ -79,7 +79,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 while (source.Position < blockStart + manifestEntry.length)
                 {
                     blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
-                    if (VerifyBlockHeader(blockHeader, dosRecord, BlockTagSpartan.SPARTAN_BLK_TIMEHIST) &&
+                    if (VerifyBlockHeader(blockHeader, dosRecord, BlockTagSpartan.TimeHistory) &&
                         blockHeader.length >= 0 && blockHeader.length <= source.Length - source.Position)
                     {
                         var data = new byte[blockHeader.length];
@@ -146,7 +146,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                             // A CRC or tag mismatch only marks this block; the loop goes on from
                             // its footer.
                             dosRecord.Notes.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION,
-                                BlockTagSpartan.SPARTAN_BLK_TIMEHIST.GetLocalizedDisplayString()));
+                                BlockTagSpartan.TimeHistory.GetLocalizedDisplayString()));
                         }
                     }
                     else

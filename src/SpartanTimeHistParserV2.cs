@@ -50,13 +50,13 @@ namespace BrireTo.SDK.LDTranslatorStd
                 hasHeader = true;
             }
             // OLD FORMAT SENDS BLOCK HEADER BUT NO FILE HEADER
-            else if (VerifyBlockHeader(blockHeader, dosRecord, BlockTagSpartan.SPARTAN_BLK_TIMEHIST))
+            else if (VerifyBlockHeader(blockHeader, dosRecord, BlockTagSpartan.TimeHistory))
             {
                 hasHeader = true;
                 // Note that header is missing
                 dosRecord.Notes.Add(
                     String.Format(Resources.GIDS_ERROR_BAD_HEADER,
-                    BlockTagSpartan.SPARTAN_BLK_TIMEHIST.GetLocalizedDisplayString() + " File Header",
+                    BlockTagSpartan.TimeHistory.GetLocalizedDisplayString() + " File Header",
                     ((BlockTagSpartan)(blockHeader.starttag - 730000000)).GetLocalizedDisplayString() + " Block Header"));
                 // reset the stream back to the beginning of the block
                 source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
@@ -72,7 +72,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 while (source.Position < blockStart + manifestEntry.length)
                 {
                     blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
-                    if (VerifyBlockHeader(blockHeader, dosRecord, BlockTagSpartan.SPARTAN_BLK_TIMEHIST) &&
+                    if (VerifyBlockHeader(blockHeader, dosRecord, BlockTagSpartan.TimeHistory) &&
                         blockHeader.length >= 0 && blockHeader.length <= source.Length - source.Position)
                     {
                         var data = new byte[blockHeader.length];
@@ -151,7 +151,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                             // but it might be able to limp along
                             retval = ParseResult.ParseError;
                             dosRecord.Notes.Add(String.Format(Resources.GIDS_ERROR_IN_SECTION,
-                                BlockTagSpartan.SPARTAN_BLK_TIMEHIST.GetLocalizedDisplayString()));
+                                BlockTagSpartan.TimeHistory.GetLocalizedDisplayString()));
                         }
                     }
                     else

@@ -55,11 +55,11 @@ namespace BrireTo.SDK.LDTranslatorStd
                     {
                         foundValidFileHeader = true;
                     }
-                    else if (VerifyBlockHeader(blockHeaderStruct, dataRec, BlockTagSpartan.TimeHist))
+                    else if (VerifyBlockHeader(blockHeaderStruct, dataRec, BlockTagSpartan.TimeHistory))
                     {
                         foundValidFileHeader = true;
                         dataRec.Notes.Add(string.Format(Resources.GIDS_ERROR_BAD_HEADER,
-                            BlockTagSpartan.TimeHist.GetLocalizedDisplayString() + " File Header",
+                            BlockTagSpartan.TimeHistory.GetLocalizedDisplayString() + " File Header",
                             ((BlockTagSpartan)(blockHeaderStruct.starttag - 730000000))
                             .GetLocalizedDisplayString() + " Block Header"));
                         // Rewind so the loop below reads that first block header again as the
@@ -91,7 +91,7 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                             // The length checks keep a damaged header from causing a negative
                             // allocation or a read past the end of the file.
-                            if (VerifyBlockHeader(blockHeaderStruct, dataRec, BlockTagSpartan.TimeHist) &&
+                            if (VerifyBlockHeader(blockHeaderStruct, dataRec, BlockTagSpartan.TimeHistory) &&
                                 (blockHeaderStruct.length >= 0) &&
                                 (blockHeaderStruct.length <= (source.Length - source.Position)))
                             {
@@ -230,7 +230,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                                     // Error in data integrity
                                     parseResult = ParseResult.ParseError;
                                     dataRec.Notes.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION,
-                                        BlockTagSpartan.TimeHist.GetLocalizedDisplayString()));
+                                        BlockTagSpartan.TimeHistory.GetLocalizedDisplayString()));
                                 }
                             }
                             else

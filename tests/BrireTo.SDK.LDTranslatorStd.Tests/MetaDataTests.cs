@@ -86,7 +86,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
             {
                 [SpartanFileBlock.OverallData] = SpartanFile.OverallV8(BlockTagSpartan.PostCal),
                 [SpartanFileBlock.Notes] = SpartanFile.Notes("[2024-03-05 10:00:01] ^Car pass", "Plain remark", "[2024-03-05 10:00:02] ^Horn", "Shift end"),
-                [SpartanFileBlock.TimeHistory] = SpartanFile.Section("TIMEHIST", BlockTagSpartan.TIME_HISTORY, 1,
+                [SpartanFileBlock.TimeHistory] = SpartanFile.Section("TIMEHIST", BlockTagSpartan.TimeHistory, 1,
                     TimeHistoryTests.Block(SpartanFile.StartTime, TimeHistoryMetricFlags.Leq, 0, Enumerable.Range(0, 4).Select(i => new ushort[] { 8000, 0 }).ToArray()))
             });
             void KeepsNotesAndMarkers(SpartanRecord record)

@@ -61,7 +61,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
                 Add(BlockTagSpartan.PreCal, 1, new PrePostCalSpartan_v1_t { date = SpartanFile.PreCal.date, sensitivity = -26.5f });
                 Add(BlockTagSpartan.PostCal, 1, new PrePostCalSpartan_v1_t { date = SpartanFile.PostCal.date, sensitivity = -26.25f });
             }
-            return SpartanFile.Section("RUN0001.LD7", BlockTagSpartan.METER_SETTINGS, version, blocks.ToArray());
+            return SpartanFile.Section("RUN0001.LD7", BlockTagSpartan.MeterSettings, version, blocks.ToArray());
         }
 
         private static SpartanRecord Translate(byte[] overall, out ServiceReply reply, bool fiveEntries = false)

@@ -26,21 +26,21 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
 
         private static byte[] SessionLog(bool badCrc = false)
         {
-            return SpartanFile.Section("SLOG", BlockTagSpartan.STOP_LOG, 1,
-                SpartanFile.Block(BlockTagSpartan.STOP_LOG, 1, SpartanFile.Concat(LogEntries.Select(SpartanFile.Bytes)), badCrc));
+            return SpartanFile.Section("SLOG", BlockTagSpartan.SessionLog, 1,
+                SpartanFile.Block(BlockTagSpartan.SessionLog, 1, SpartanFile.Concat(LogEntries.Select(SpartanFile.Bytes)), badCrc));
         }
 
         private static byte[] Recording(int length, bool badHeader = false)
         {
             byte[] data = Enumerable.Range(0, length).Select(i => (byte)(i * 7 + length)).ToArray();
-            byte[] block = SpartanFile.Block(badHeader ? BlockTagSpartan.NOTE : BlockTagSpartan.SREC, 1, data);
-            return SpartanFile.Concat(SpartanFile.FileHeader("SREC", BlockTagSpartan.SREC, 1, block.Length), block);
+            byte[] block = SpartanFile.Block(badHeader ? BlockTagSpartan.Note : BlockTagSpartan.SoundRecord, 1, data);
+            return SpartanFile.Concat(SpartanFile.FileHeader("SREC", BlockTagSpartan.SoundRecord, 1, block.Length), block);
         }
 
         private static byte[] MeasHistory(int badInterval = -1)
         {
-            return SpartanFile.Section("Meas", BlockTagSpartan.MeasHist, 2, Intervals.Select((interval, i) =>
-                SpartanFile.Block(BlockTagSpartan.MeasHist, 2, SpartanFile.Block(BlockTagSpartan.MeasAnyData, 1, interval, i == badInterval))).ToArray());
+            return SpartanFile.Section("Meas", BlockTagSpartan.MeasurementHistory, 2, Intervals.Select((interval, i) =>
+                SpartanFile.Block(BlockTagSpartan.MeasurementHistory, 2, SpartanFile.Block(BlockTagSpartan.MeasAnyData, 1, interval, i == badInterval))).ToArray());
         }
 
         private static SpartanRecord Translate(SpartanFileBlock section, byte[] bytes, out ServiceReply reply)

@@ -137,8 +137,8 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
 
         public static byte[] Notes(params string[] notes)
         {
-            return Section("NOTE", BlockTagSpartan.NOTE, 1,
-                notes.Select(note => Block(BlockTagSpartan.NOTE, 1, System.Text.Encoding.UTF8.GetBytes(note))).ToArray());
+            return Section("NOTE", BlockTagSpartan.Note, 1,
+                notes.Select(note => Block(BlockTagSpartan.Note, 1, System.Text.Encoding.UTF8.GetBytes(note))).ToArray());
         }
 
         public static readonly DeviceInfoSpartan_t DeviceInfo = new DeviceInfoSpartan_t
@@ -188,7 +188,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
         public static byte[] OverallV8(params BlockTagSpartan[] badCrc)
         {
             bool Bad(BlockTagSpartan tag) => badCrc.Contains(tag);
-            return Section("RUN0001.LD7", BlockTagSpartan.METER_SETTINGS, 8,
+            return Section("RUN0001.LD7", BlockTagSpartan.MeterSettings, 8,
                 Block(BlockTagSpartan.DeviceInfo, SpartanConstants.DeviceInfoVersion, DeviceInfo, Bad(BlockTagSpartan.DeviceInfo)),
                 Block(BlockTagSpartan.SystemSettings, SpartanConstants.SystemSettingsVersion,
                     new SysSettingsSpartan_t { language = 2, autoOffMinutes = 30, adminLock = PropOnOff_t.ON }, Bad(BlockTagSpartan.SystemSettings)),

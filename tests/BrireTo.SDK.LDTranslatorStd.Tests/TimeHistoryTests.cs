@@ -28,14 +28,14 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
             };
             byte[] body = SpartanFile.Concat(new[] { SpartanFile.Bytes(overhead) }
                 .Concat(records.SelectMany(record => record).Select(BitConverter.GetBytes)));
-            return SpartanFile.Block(BlockTagSpartan.TIME_HISTORY, 1, body, badCrc);
+            return SpartanFile.Block(BlockTagSpartan.TimeHistory, 1, body, badCrc);
         }
 
         private static SpartanRecord Translate(int version, out ServiceReply reply, byte[] overall, params byte[][] blocks)
         {
             var sections = new Dictionary<SpartanFileBlock, byte[]>
             {
-                [SpartanFileBlock.TimeHistory] = SpartanFile.Section("TIMEHIST", BlockTagSpartan.TIME_HISTORY, version, blocks)
+                [SpartanFileBlock.TimeHistory] = SpartanFile.Section("TIMEHIST", BlockTagSpartan.TimeHistory, version, blocks)
             };
             if (overall != null)
             {
@@ -125,7 +125,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
             {
                 [SpartanFileBlock.Notes] = SpartanFile.Notes("[2024-03-05 10:00:02] ^Car pass", "[2024-03-05 10:00:02] ^Horn",
                     "[2024-03-05 12:00:00] ^Too late", "[Site A] ^Undated", "Plain remark"),
-                [SpartanFileBlock.TimeHistory] = SpartanFile.Section("TIMEHIST", BlockTagSpartan.TIME_HISTORY, 1,
+                [SpartanFileBlock.TimeHistory] = SpartanFile.Section("TIMEHIST", BlockTagSpartan.TimeHistory, 1,
                     Block(T, TimeHistoryMetricFlags.Leq, 0, Enumerable.Range(0, 4).Select(i => new ushort[] { 8000, 0 }).ToArray()))
             };
 

@@ -128,7 +128,7 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
         [Fact]
         public void SectionVersionWithoutParserGivesParseError()
         {
-            byte[] notesV5 = SpartanFile.Section("NOTE", BlockTagSpartan.NOTE, 5, SpartanFile.Block(BlockTagSpartan.NOTE, 1, new byte[] { 65 }));
+            byte[] notesV5 = SpartanFile.Section("NOTE", BlockTagSpartan.Note, 5, SpartanFile.Block(BlockTagSpartan.Note, 1, new byte[] { 65 }));
             SpartanRecord rec = SpartanFile.Translate(SpartanFile.Write(OverallAndNotes(notesV5)), out ServiceReply reply);
 
             Assert.Equal(ServiceResponse.ParseError, reply.Response);
@@ -140,13 +140,13 @@ namespace BrireTo.SDK.LDTranslatorStd.Tests
         {
             var expected = new Dictionary<BlockTagSpartan, string>
             {
-                [BlockTagSpartan.MeasHist] = string.Format(Resources.GIDS_ERROR_BAD_HEADER, "Note", "Measurement History"),
-                [BlockTagSpartan.NOTE] = string.Format(Resources.GIDS_ERROR_BAD_LENGTH, "Note")
+                [BlockTagSpartan.MeasurementHistory] = string.Format(Resources.GIDS_ERROR_BAD_HEADER, "Note", "Measurement History"),
+                [BlockTagSpartan.Note] = string.Format(Resources.GIDS_ERROR_BAD_LENGTH, "Note")
             };
             foreach (var badBlock in expected)
             {
-                byte[] body = badBlock.Key == BlockTagSpartan.NOTE ? new byte[0] : new byte[] { 65, 66 };
-                byte[] notes = SpartanFile.Section("NOTE", BlockTagSpartan.NOTE, 1, SpartanFile.Block(badBlock.Key, 1, body));
+                byte[] body = badBlock.Key == BlockTagSpartan.Note ? new byte[0] : new byte[] { 65, 66 };
+                byte[] notes = SpartanFile.Section("NOTE", BlockTagSpartan.Note, 1, SpartanFile.Block(badBlock.Key, 1, body));
                 SpartanRecord rec = SpartanFile.Translate(SpartanFile.Write(OverallAndNotes(notes)), out ServiceReply reply);
 
                 Assert.Equal(ServiceResponse.ParseError, reply.Response);
