@@ -30,8 +30,8 @@ namespace BrireTo.SDK.LDTranslatorStd
                 source.Seek((long) manifestEntry.startOffset, System.IO.SeekOrigin.Begin);
                 long measHistEndOffset = manifestEntry.startOffset + (long) manifestEntry.length;
                 FileInfoHeaderSpartan_t fileInfo = source.ReadStruct<FileInfoHeaderSpartan_t>();
-                int measHistFileTag = 730000000 + (int) BlockTagSpartan.MeasurementHistory;
-                int measHistEndTag = (int) BlockTagSpartan.MeasurementHistory - 730000000;
+                int measHistFileTag = TagStart + (int) BlockTagSpartan.MeasurementHistory;
+                int measHistEndTag = (int) BlockTagSpartan.MeasurementHistory + TagEnd;
 
                 if (fileInfo.tag == measHistFileTag)
                 {
@@ -75,7 +75,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                                     break;
                                 }
 
-                                BlockTagSpartan tag = (BlockTagSpartan) (test2.starttag - 730000000);
+                                BlockTagSpartan tag = (BlockTagSpartan) (test2.starttag - TagStart);
                                 switch (tag)
                                 {
                                     case BlockTagSpartan.MeasAnyData:
@@ -121,7 +121,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 byte[] measAnyDataBytes = LDConvert.StructToByteArray(measRec.measAnyData, 0);
                 ushort measCrc = Crc.Crc16(0, measAnyDataBytes, 0, measRec.measAnyDataHeader.length);
                 measRec.measAnyDataFooter = source.ReadStruct<BlockFooterSpartan_t>();
-                goodRecord = measCrc == measRec.measAnyDataFooter.crc && measRec.measAnyDataFooter.endtag == (int) BlockTagSpartan.MeasAnyData - 730000000;
+                goodRecord = measCrc == measRec.measAnyDataFooter.crc && measRec.measAnyDataFooter.endtag == (int) BlockTagSpartan.MeasAnyData + TagEnd;
             }
 
             return (goodRecord, measRec);

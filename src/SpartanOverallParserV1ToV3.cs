@@ -146,8 +146,8 @@ namespace BrireTo.SDK.LDTranslatorStd
                 int successes = 0;
                 int rest = Marshal.SizeOf<FileInfoHeaderSpartan_t>(ovr.fileHeader) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.deviceInfoHeader);
 
-                if (ovr.deviceInfoHeader.starttag == 730000000 + (int) BlockTagSpartan.DeviceInfo &&
-                    ovr.deviceInfoFooter.endtag == (int) BlockTagSpartan.DeviceInfo - 730000000 &&
+                if (ovr.deviceInfoHeader.starttag == TagStart + (int) BlockTagSpartan.DeviceInfo &&
+                    ovr.deviceInfoFooter.endtag == (int) BlockTagSpartan.DeviceInfo + TagEnd &&
                     ovr.deviceInfoHeader.ver == 1 &&
                     ovr.deviceInfoHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<DeviceInfoSpartanV1_t>(ovr.deviceInfo)) == ovr.deviceInfoFooter.crc)
@@ -162,8 +162,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 rest += Marshal.SizeOf<DeviceInfoSpartanV1_t>(ovr.deviceInfo) + Marshal.SizeOf<BlockFooterSpartan_t>(ovr.deviceInfoFooter) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.systemSettingsHeader);
 
-                if (ovr.systemSettingsHeader.starttag == 730000000 + (int) BlockTagSpartan.SystemSettings &&
-                    ovr.systemSettingsFooter.endtag == (int) BlockTagSpartan.SystemSettings - 730000000 &&
+                if (ovr.systemSettingsHeader.starttag == TagStart + (int) BlockTagSpartan.SystemSettings &&
+                    ovr.systemSettingsFooter.endtag == (int) BlockTagSpartan.SystemSettings + TagEnd &&
                     ovr.systemSettingsHeader.ver == 2 &&
                     ovr.systemSettingsHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<SysSettingsSpartanNoAdmin_t>(ovr.systemSettings)) == ovr.systemSettingsFooter.crc)
@@ -175,8 +175,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 rest += Marshal.SizeOf<SysSettingsSpartanNoAdmin_t>(ovr.systemSettings) + Marshal.SizeOf<BlockFooterSpartan_t>(ovr.systemSettingsFooter) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.measurementSettingsHeader);
 
-                if (ovr.measurementSettingsHeader.starttag == 730000000 + (int) BlockTagSpartan.MeasurementSettings &&
-                    ovr.measurementSettingsFooter.endtag == (int) BlockTagSpartan.MeasurementSettings - 730000000 &&
+                if (ovr.measurementSettingsHeader.starttag == TagStart + (int) BlockTagSpartan.MeasurementSettings &&
+                    ovr.measurementSettingsFooter.endtag == (int) BlockTagSpartan.MeasurementSettings + TagEnd &&
                     ovr.measurementSettingsHeader.ver == 1 &&
                     ovr.measurementSettingsHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<MeasSettingsSpartanV1_t>(ovr.measurementSettings)) == ovr.measurementSettingsFooter.crc)
@@ -187,8 +187,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 rest += Marshal.SizeOf<MeasSettingsSpartanV1_t>(ovr.measurementSettings) + Marshal.SizeOf<BlockFooterSpartan_t>(ovr.measurementSettingsFooter) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.overallDataHeader);
 
-                if (ovr.overallDataHeader.starttag == 730000000 + (int) BlockTagSpartan.OverallData &&
-                    ovr.overallDataFooter.endtag == (int) BlockTagSpartan.OverallData - 730000000 &&
+                if (ovr.overallDataHeader.starttag == TagStart + (int) BlockTagSpartan.OverallData &&
+                    ovr.overallDataFooter.endtag == (int) BlockTagSpartan.OverallData + TagEnd &&
                     ovr.overallDataHeader.ver == 1 &&
                     ovr.overallDataHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<OverallDataSpartanv1_t>(ovr.overallData)) == ovr.overallDataFooter.crc)
@@ -199,8 +199,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 rest += Marshal.SizeOf<OverallDataSpartanv1_t>(ovr.overallData) + Marshal.SizeOf<BlockFooterSpartan_t>(ovr.overallDataFooter) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.obaDataHeader);
 
-                if (ovr.obaDataHeader.starttag == 730000000 + (int) BlockTagSpartan.ObaData &&
-                    ovr.obaDataFooter.endtag == (int) BlockTagSpartan.ObaData - 730000000 &&
+                if (ovr.obaDataHeader.starttag == TagStart + (int) BlockTagSpartan.ObaData &&
+                    ovr.obaDataFooter.endtag == (int) BlockTagSpartan.ObaData + TagEnd &&
                     ovr.obaDataHeader.ver == 1 &&
                     ovr.obaDataHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<ObaDataSpartan_t>(ovr.obaData)) == ovr.obaDataFooter.crc)
@@ -274,8 +274,8 @@ namespace BrireTo.SDK.LDTranslatorStd
                 int successes = 0;
                 int rest = Marshal.SizeOf<FileInfoHeaderSpartan_t>(ovr.fileHeader) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.deviceInfoHeader);
 
-                if (ovr.deviceInfoHeader.starttag == 730000000 + (int)BlockTagSpartan.DeviceInfo &&
-                    ovr.deviceInfoFooter.endtag == (int)BlockTagSpartan.DeviceInfo - 730000000 &&
+                if (ovr.deviceInfoHeader.starttag == TagStart + (int)BlockTagSpartan.DeviceInfo &&
+                    ovr.deviceInfoFooter.endtag == (int)BlockTagSpartan.DeviceInfo + TagEnd &&
                     ovr.deviceInfoHeader.ver == 1 &&
                     ovr.deviceInfoHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<DeviceInfoSpartanV1_t>(ovr.deviceInfo)) == ovr.deviceInfoFooter.crc)
@@ -290,8 +290,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 rest += Marshal.SizeOf<DeviceInfoSpartanV1_t>(ovr.deviceInfo) + Marshal.SizeOf<BlockFooterSpartan_t>(ovr.deviceInfoFooter) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.systemSettingsHeader);
                 
-                if (ovr.systemSettingsHeader.starttag == 730000000 + (int)BlockTagSpartan.SystemSettings &&
-                    ovr.systemSettingsFooter.endtag == (int)BlockTagSpartan.SystemSettings - 730000000 &&
+                if (ovr.systemSettingsHeader.starttag == TagStart + (int)BlockTagSpartan.SystemSettings &&
+                    ovr.systemSettingsFooter.endtag == (int)BlockTagSpartan.SystemSettings + TagEnd &&
                     ovr.systemSettingsHeader.ver == 2 &&
                     ovr.systemSettingsHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<SysSettingsSpartanNoAdmin_t>(ovr.systemSettings)) == ovr.systemSettingsFooter.crc)
@@ -303,8 +303,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 rest += Marshal.SizeOf<SysSettingsSpartanNoAdmin_t>(ovr.systemSettings) + Marshal.SizeOf<BlockFooterSpartan_t>(ovr.systemSettingsFooter) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.measurementSettingsHeader);
                 
-                if (ovr.measurementSettingsHeader.starttag == 730000000 + (int)BlockTagSpartan.MeasurementSettings &&
-                    ovr.measurementSettingsFooter.endtag == (int)BlockTagSpartan.MeasurementSettings - 730000000 &&
+                if (ovr.measurementSettingsHeader.starttag == TagStart + (int)BlockTagSpartan.MeasurementSettings &&
+                    ovr.measurementSettingsFooter.endtag == (int)BlockTagSpartan.MeasurementSettings + TagEnd &&
                     ovr.measurementSettingsHeader.ver == 2 &&
                     ovr.measurementSettingsHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<MeasSettingsSpartanV2_t>(ovr.measurementSettings)) == ovr.measurementSettingsFooter.crc)
@@ -315,8 +315,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 rest += Marshal.SizeOf<MeasSettingsSpartanV2_t>(ovr.measurementSettings) + Marshal.SizeOf<BlockFooterSpartan_t>(ovr.measurementSettingsFooter) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.overallDataHeader);
 
-                if (ovr.overallDataHeader.starttag == 730000000 + (int)BlockTagSpartan.OverallData &&
-                    ovr.overallDataFooter.endtag == (int)BlockTagSpartan.OverallData - 730000000 &&
+                if (ovr.overallDataHeader.starttag == TagStart + (int)BlockTagSpartan.OverallData &&
+                    ovr.overallDataFooter.endtag == (int)BlockTagSpartan.OverallData + TagEnd &&
                     ovr.overallDataHeader.ver == 1 &&
                     ovr.overallDataHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<OverallDataSpartanv1_t>(ovr.overallData)) == ovr.overallDataFooter.crc)
@@ -327,8 +327,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 rest += Marshal.SizeOf<OverallDataSpartanv1_t>(ovr.overallData) + Marshal.SizeOf<BlockFooterSpartan_t>(ovr.overallDataFooter) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.obaDataHeader);
 
-                if (ovr.obaDataHeader.starttag == 730000000 + (int)BlockTagSpartan.ObaData &&
-                    ovr.obaDataFooter.endtag == (int)BlockTagSpartan.ObaData - 730000000 &&
+                if (ovr.obaDataHeader.starttag == TagStart + (int)BlockTagSpartan.ObaData &&
+                    ovr.obaDataFooter.endtag == (int)BlockTagSpartan.ObaData + TagEnd &&
                     ovr.obaDataHeader.ver == 1 &&
                     ovr.obaDataHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<ObaDataSpartan_t>(ovr.obaData)) == ovr.obaDataFooter.crc)

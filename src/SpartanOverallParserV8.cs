@@ -34,7 +34,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                     source.Read(overallBytes, 0, Marshal.SizeOf(header));
                     header = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
                     var payloadStart = source.Position;
-                    switch ((BlockTagSpartan)(header.starttag - 730000000))
+                    switch ((BlockTagSpartan)(header.starttag - TagStart))
                     {
 	                    case BlockTagSpartan.DeviceInfo:
 	                        parseSuccesses = ParseDeviceInfo(source, dataRec, overallBytes, parseSuccesses);
@@ -101,7 +101,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParseDeviceInfo(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.deviceInfoHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.deviceInfoHeader.starttag == 730000000 + (int)BlockTagSpartan.DeviceInfo
+            if (_overallFile.deviceInfoHeader.starttag == TagStart + (int)BlockTagSpartan.DeviceInfo
                     && _overallFile.deviceInfoHeader.ver >= SpartanConstants.DeviceInfoVersion
                     && _overallFile.deviceInfoHeader.length > 0
                     && _overallFile.deviceInfoHeader.length <= overallBytes.Length)
@@ -111,7 +111,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var calcCrc = Crc.Crc16(0, overallBytes, 0, _overallFile.deviceInfoHeader.length);
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.deviceInfoFooter));
                 _overallFile.deviceInfoFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.deviceInfoFooter.crc && _overallFile.deviceInfoFooter.endtag == (int)BlockTagSpartan.DeviceInfo - 730000000)
+                if (calcCrc == _overallFile.deviceInfoFooter.crc && _overallFile.deviceInfoFooter.endtag == (int)BlockTagSpartan.DeviceInfo + TagEnd)
                 {
                     dataRec.DeviceInfo = _overallFile.deviceInfo;
                     dataRec.Model = new string(_overallFile.deviceInfo.Model.value).Trim('\0');
@@ -128,7 +128,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParseDeviceDesc(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.deviceDescHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.deviceDescHeader.starttag == 730000000 + (int)BlockTagSpartan.DeviceInformation
+            if (_overallFile.deviceDescHeader.starttag == TagStart + (int)BlockTagSpartan.DeviceInformation
                     && _overallFile.deviceDescHeader.ver >= SpartanConstants.DeviceDescVersion
                     && _overallFile.deviceDescHeader.length > 0
                     && _overallFile.deviceDescHeader.length <= overallBytes.Length)
@@ -138,7 +138,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var deviceDesc = Encoding.UTF8.GetString(overallBytes, 0, _overallFile.deviceDescHeader.length);
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.deviceDescFooter));
                 _overallFile.deviceDescFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.deviceDescFooter.crc && _overallFile.deviceDescFooter.endtag == (int)BlockTagSpartan.DeviceInformation - 730000000)
+                if (calcCrc == _overallFile.deviceDescFooter.crc && _overallFile.deviceDescFooter.endtag == (int)BlockTagSpartan.DeviceInformation + TagEnd)
                 {
                     dataRec.DeviceDesc = deviceDesc;
                     parseSuccesses++;
@@ -151,7 +151,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParseRange(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.rangeDataHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.rangeDataHeader.starttag == 730000000 + (int)BlockTagSpartan.RangeData
+            if (_overallFile.rangeDataHeader.starttag == TagStart + (int)BlockTagSpartan.RangeData
                     && _overallFile.rangeDataHeader.ver >= SpartanConstants.RangeDataVersion
                     && _overallFile.rangeDataHeader.length > 0
                     && _overallFile.rangeDataHeader.length <= overallBytes.Length)
@@ -220,7 +220,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var calcCrc = Crc.Crc16(0, overallBytes, 0, _overallFile.rangeDataHeader.length);
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.rangeDataFooter));
                 _overallFile.rangeDataFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.rangeDataFooter.crc && _overallFile.rangeDataFooter.endtag == (int)BlockTagSpartan.RangeData - 730000000)
+                if (calcCrc == _overallFile.rangeDataFooter.crc && _overallFile.rangeDataFooter.endtag == (int)BlockTagSpartan.RangeData + TagEnd)
                 {
                     parseSuccesses++;
                 }
@@ -232,7 +232,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParsePostCal(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.postCalDataHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.postCalDataHeader.starttag == 730000000 + (int)BlockTagSpartan.PostCal
+            if (_overallFile.postCalDataHeader.starttag == TagStart + (int)BlockTagSpartan.PostCal
                     && _overallFile.postCalDataHeader.ver >= SpartanConstants.PrePostCalVersion
                     && _overallFile.postCalDataHeader.length > 0
                     && _overallFile.postCalDataHeader.length <= overallBytes.Length)
@@ -242,7 +242,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var calcCrc = Crc.Crc16(0, overallBytes, 0, _overallFile.postCalDataHeader.length);
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.postCalDataFooter));
                 _overallFile.postCalDataFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.postCalDataFooter.crc && _overallFile.postCalDataFooter.endtag == (int)BlockTagSpartan.PostCal - 730000000)
+                if (calcCrc == _overallFile.postCalDataFooter.crc && _overallFile.postCalDataFooter.endtag == (int)BlockTagSpartan.PostCal + TagEnd)
                 {
                     dataRec.PostCal = _overallFile.postCalData;
                     parseSuccesses++;
@@ -255,7 +255,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParsePreCal(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.preCalDataHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.preCalDataHeader.starttag == 730000000 + (int)BlockTagSpartan.PreCal
+            if (_overallFile.preCalDataHeader.starttag == TagStart + (int)BlockTagSpartan.PreCal
                     && _overallFile.preCalDataHeader.ver >= SpartanConstants.PrePostCalVersion
                     && _overallFile.preCalDataHeader.length > 0
                     && _overallFile.preCalDataHeader.length <= overallBytes.Length)
@@ -265,7 +265,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var calcCrc = Crc.Crc16(0, overallBytes, 0, _overallFile.preCalDataHeader.length);
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.preCalDataFooter));
                 _overallFile.preCalDataFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.preCalDataFooter.crc && _overallFile.preCalDataFooter.endtag == (int)BlockTagSpartan.PreCal - 730000000)
+                if (calcCrc == _overallFile.preCalDataFooter.crc && _overallFile.preCalDataFooter.endtag == (int)BlockTagSpartan.PreCal + TagEnd)
                 {
                     dataRec.PreCal = _overallFile.preCalData;
                     parseSuccesses++;
@@ -278,7 +278,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParseProfile(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.profileDataHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.profileDataHeader.starttag == 730000000 + (int)BlockTagSpartan.Profile
+            if (_overallFile.profileDataHeader.starttag == TagStart + (int)BlockTagSpartan.Profile
                     && _overallFile.profileDataHeader.ver >= SpartanConstants.ProfileDataVersion
                     && _overallFile.profileDataHeader.length > 0
                     && _overallFile.profileDataHeader.length <= overallBytes.Length)
@@ -291,7 +291,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var calcCrc = Crc.Crc16(0, overallBytes, 0, _overallFile.profileDataHeader.length);
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.profileDataFooter));
                 _overallFile.profileDataFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.profileDataFooter.crc && _overallFile.profileDataFooter.endtag == (int)BlockTagSpartan.Profile - 730000000)
+                if (calcCrc == _overallFile.profileDataFooter.crc && _overallFile.profileDataFooter.endtag == (int)BlockTagSpartan.Profile + TagEnd)
                 {
                     dataRec.ProfileData = _overallFile.profileData;
                     parseSuccesses++;
@@ -304,7 +304,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParseDaily(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.dailyDataHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.dailyDataHeader.starttag == 730000000 + (int)BlockTagSpartan.DailyData
+            if (_overallFile.dailyDataHeader.starttag == TagStart + (int)BlockTagSpartan.DailyData
                     && _overallFile.dailyDataHeader.ver >= SpartanConstants.DailyDataVersion
                     && _overallFile.dailyDataHeader.length > 0
                     && _overallFile.dailyDataHeader.length <= overallBytes.Length)
@@ -314,7 +314,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var calcCrc = Crc.Crc16(0, overallBytes, 0, _overallFile.dailyDataHeader.length);
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.dailyDataFooter));
                 _overallFile.dailyDataFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.dailyDataFooter.crc && _overallFile.dailyDataFooter.endtag == (int)BlockTagSpartan.DailyData - 730000000)
+                if (calcCrc == _overallFile.dailyDataFooter.crc && _overallFile.dailyDataFooter.endtag == (int)BlockTagSpartan.DailyData + TagEnd)
                 {
                     dataRec.DailyNoise = _overallFile.dailyData;
                     parseSuccesses++;
@@ -327,7 +327,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParseLnData(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.lnDataHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.lnDataHeader.starttag == 730000000 + (int)BlockTagSpartan.LnData
+            if (_overallFile.lnDataHeader.starttag == TagStart + (int)BlockTagSpartan.LnData
                     && _overallFile.lnDataHeader.ver >= SpartanConstants.LnDataVersion
                     && _overallFile.lnDataHeader.length > 0)
             {
@@ -336,7 +336,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var calcCrc = Crc.Crc16(0, overallBytes, 0, Marshal.SizeOf(_overallFile.lnData));
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.lnDataFooter));
                 _overallFile.lnDataFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.lnDataFooter.crc && _overallFile.lnDataFooter.endtag == (int)BlockTagSpartan.LnData - 730000000)
+                if (calcCrc == _overallFile.lnDataFooter.crc && _overallFile.lnDataFooter.endtag == (int)BlockTagSpartan.LnData + TagEnd)
                 {
                     dataRec.LnData = _overallFile.lnData;
                     parseSuccesses++;
@@ -349,7 +349,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParseExcd(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.excdDataHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.excdDataHeader.starttag == 730000000 + (int)BlockTagSpartan.Excd
+            if (_overallFile.excdDataHeader.starttag == TagStart + (int)BlockTagSpartan.Excd
                     && _overallFile.excdDataHeader.ver >= SpartanConstants.ExcdDataVersion
                     && _overallFile.excdDataHeader.length > 0
                     && _overallFile.excdDataHeader.length <= overallBytes.Length)
@@ -359,7 +359,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var calcCrc = Crc.Crc16(0, overallBytes, 0, _overallFile.excdDataHeader.length);
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.excdDataFooter));
                 _overallFile.excdDataFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.excdDataFooter.crc && _overallFile.excdDataFooter.endtag == (int)BlockTagSpartan.Excd - 730000000)
+                if (calcCrc == _overallFile.excdDataFooter.crc && _overallFile.excdDataFooter.endtag == (int)BlockTagSpartan.Excd + TagEnd)
                 {
                     dataRec.ExcdData = _overallFile.excdData;
                     parseSuccesses++;
@@ -372,7 +372,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParseOba(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.obaDataHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.obaDataHeader.starttag == 730000000 + (int)BlockTagSpartan.ObaData
+            if (_overallFile.obaDataHeader.starttag == TagStart + (int)BlockTagSpartan.ObaData
                     && _overallFile.obaDataHeader.ver >= SpartanConstants.ObaDataVersion
                     && _overallFile.obaDataHeader.length > 0
                     && _overallFile.obaDataHeader.length <= overallBytes.Length)
@@ -382,7 +382,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var calcCrc = Crc.Crc16(0, overallBytes, 0, _overallFile.obaDataHeader.length);
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.obaDataFooter));
                 _overallFile.obaDataFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.obaDataFooter.crc && _overallFile.obaDataFooter.endtag == (int)BlockTagSpartan.ObaData - 730000000)
+                if (calcCrc == _overallFile.obaDataFooter.crc && _overallFile.obaDataFooter.endtag == (int)BlockTagSpartan.ObaData + TagEnd)
                 {
                     dataRec.ObaData = _overallFile.obaData;
                     parseSuccesses++;
@@ -395,7 +395,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParseOverallData(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.overallDataHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.overallDataHeader.starttag == 730000000 + (int)BlockTagSpartan.OverallData
+            if (_overallFile.overallDataHeader.starttag == TagStart + (int)BlockTagSpartan.OverallData
                     && _overallFile.overallDataHeader.ver >= SpartanConstants.OverallDataVersion
                     && _overallFile.overallDataHeader.length > 0
                     && _overallFile.overallDataHeader.length <= overallBytes.Length)
@@ -405,7 +405,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var calcCrc = Crc.Crc16(0, overallBytes, 0, _overallFile.overallDataHeader.length);
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.overallDataFooter));
                 _overallFile.overallDataFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.overallDataFooter.crc && _overallFile.overallDataFooter.endtag == (int)BlockTagSpartan.OverallData - 730000000)
+                if (calcCrc == _overallFile.overallDataFooter.crc && _overallFile.overallDataFooter.endtag == (int)BlockTagSpartan.OverallData + TagEnd)
                 {
                     dataRec.OverallData = _overallFile.overallData;
                     parseSuccesses++;
@@ -418,7 +418,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParseMeasSettings(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.measurementSettingsHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.measurementSettingsHeader.starttag == 730000000 + (int)BlockTagSpartan.MeasurementSettings
+            if (_overallFile.measurementSettingsHeader.starttag == TagStart + (int)BlockTagSpartan.MeasurementSettings
                     && _overallFile.measurementSettingsHeader.ver >= SpartanConstants.MeasSettingsVersion
                     && _overallFile.measurementSettingsHeader.length > 0
                     && _overallFile.measurementSettingsHeader.length <= overallBytes.Length)
@@ -428,7 +428,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var calcCrc = Crc.Crc16(0, overallBytes, 0, _overallFile.measurementSettingsHeader.length);
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.measurementSettingsFooter));
                 _overallFile.measurementSettingsFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.measurementSettingsFooter.crc && _overallFile.measurementSettingsFooter.endtag == (int)BlockTagSpartan.MeasurementSettings - 730000000)
+                if (calcCrc == _overallFile.measurementSettingsFooter.crc && _overallFile.measurementSettingsFooter.endtag == (int)BlockTagSpartan.MeasurementSettings + TagEnd)
                 {
                     dataRec.MeasSettings = _overallFile.measurementSettings;
                     parseSuccesses++;
@@ -441,7 +441,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         private int ParseSysSettings(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses)
         {
             _overallFile.systemSettingsHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
-            if (_overallFile.systemSettingsHeader.starttag == 730000000 + (int)BlockTagSpartan.SystemSettings
+            if (_overallFile.systemSettingsHeader.starttag == TagStart + (int)BlockTagSpartan.SystemSettings
                     && _overallFile.systemSettingsHeader.ver >= SpartanConstants.SystemSettingsVersion
                     && _overallFile.systemSettingsHeader.length > 0
                     && _overallFile.systemSettingsHeader.length <= overallBytes.Length)
@@ -451,7 +451,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var calcCrc = Crc.Crc16(0, overallBytes, 0, _overallFile.systemSettingsHeader.length);
                 source.Read(overallBytes, 0, Marshal.SizeOf(_overallFile.systemSettingsFooter));
                 _overallFile.systemSettingsFooter = LDConvert.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
-                if (calcCrc == _overallFile.systemSettingsFooter.crc && _overallFile.systemSettingsFooter.endtag == (int)BlockTagSpartan.SystemSettings - 730000000)
+                if (calcCrc == _overallFile.systemSettingsFooter.crc && _overallFile.systemSettingsFooter.endtag == (int)BlockTagSpartan.SystemSettings + TagEnd)
                 {
                     dataRec.SysSettings = _overallFile.systemSettings;
                     parseSuccesses++;

@@ -19,8 +19,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 {
     public abstract class SpartanRecordParser : ISpartanRecordParser
     {
-        private const int TagStart = 730000000;
-        private const int TagEnd = -730000000;
+        protected const int TagStart = 730000000;
+        protected const int TagEnd = -730000000;
         private const int IncrementalEndTag = 730000007;
 
         private static Dictionary<SpartanFileBlock, Dictionary<SpartanFileBlockVersion, ISpartanRecordParser>> s_parsers;

@@ -61,7 +61,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 dosRecord.Notes.Add(
                     string.Format(Resources.GIDS_ERROR_BAD_HEADER,
                         BlockTagSpartan.TimeHistory.GetLocalizedDisplayString() + " File Header",
-                        ((BlockTagSpartan)(blockHeader.starttag - 730000000))
+                        ((BlockTagSpartan)(blockHeader.starttag - TagStart))
                         .GetLocalizedDisplayString() +
                         " Block Header"));
                 source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);

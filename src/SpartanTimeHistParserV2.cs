@@ -57,7 +57,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 dosRecord.Notes.Add(
                     String.Format(Resources.GIDS_ERROR_BAD_HEADER,
                     BlockTagSpartan.TimeHistory.GetLocalizedDisplayString() + " File Header",
-                    ((BlockTagSpartan)(blockHeader.starttag - 730000000)).GetLocalizedDisplayString() + " Block Header"));
+                    ((BlockTagSpartan)(blockHeader.starttag - TagStart)).GetLocalizedDisplayString() + " Block Header"));
                 // reset the stream back to the beginning of the block
                 source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
             }

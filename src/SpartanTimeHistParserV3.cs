@@ -60,7 +60,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                         foundValidFileHeader = true;
                         dataRec.Notes.Add(string.Format(Resources.GIDS_ERROR_BAD_HEADER,
                             BlockTagSpartan.TimeHistory.GetLocalizedDisplayString() + " File Header",
-                            ((BlockTagSpartan)(blockHeaderStruct.starttag - 730000000))
+                            ((BlockTagSpartan)(blockHeaderStruct.starttag - TagStart))
                             .GetLocalizedDisplayString() + " Block Header"));
                         // Rewind so the loop below reads that first block header again as the
                         // first data block.
