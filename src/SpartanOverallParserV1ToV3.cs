@@ -59,7 +59,7 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 ovrV1Rest = ovrV1Rest.Skip(GetIncrement(ovr.measurementSettings));
 
-                if (ValidateBlock(ovr.overallDataHeader, ovr.overallDataFooter, ovrV1Rest.Take(Marshal.SizeOf(ovr.overallData)), BlockTagSpartan.OverallData, 1))
+                if (ValidateBlock(ovr.overallDataHeader, ovr.overallDataFooter, ovrV1Rest.Take(Marshal.SizeOf(ovr.overallData)), BlockTagSpartan.OverallData, SpartanConstants.OverallDataVersionV1))
                 {
                     rec.OverallData = ovr.overallData;
                     successes++;
@@ -148,7 +148,7 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 if (ovr.deviceInfoHeader.starttag == TagStart + (int) BlockTagSpartan.DeviceInfo &&
                     ovr.deviceInfoFooter.endtag == (int) BlockTagSpartan.DeviceInfo + TagEnd &&
-                    ovr.deviceInfoHeader.ver == 1 &&
+                    ovr.deviceInfoHeader.ver == SpartanConstants.DeviceInfoVersion1 &&
                     ovr.deviceInfoHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<DeviceInfoSpartanV1_t>(ovr.deviceInfo)) == ovr.deviceInfoFooter.crc)
                 {
@@ -189,7 +189,7 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 if (ovr.overallDataHeader.starttag == TagStart + (int) BlockTagSpartan.OverallData &&
                     ovr.overallDataFooter.endtag == (int) BlockTagSpartan.OverallData + TagEnd &&
-                    ovr.overallDataHeader.ver == 1 &&
+                    ovr.overallDataHeader.ver == SpartanConstants.OverallDataVersionV1 &&
                     ovr.overallDataHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<OverallDataSpartanv1_t>(ovr.overallData)) == ovr.overallDataFooter.crc)
                 {
@@ -276,7 +276,7 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 if (ovr.deviceInfoHeader.starttag == TagStart + (int)BlockTagSpartan.DeviceInfo &&
                     ovr.deviceInfoFooter.endtag == (int)BlockTagSpartan.DeviceInfo + TagEnd &&
-                    ovr.deviceInfoHeader.ver == 1 &&
+                    ovr.deviceInfoHeader.ver == SpartanConstants.DeviceInfoVersion1 &&
                     ovr.deviceInfoHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<DeviceInfoSpartanV1_t>(ovr.deviceInfo)) == ovr.deviceInfoFooter.crc)
                 {
@@ -317,7 +317,7 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 if (ovr.overallDataHeader.starttag == TagStart + (int)BlockTagSpartan.OverallData &&
                     ovr.overallDataFooter.endtag == (int)BlockTagSpartan.OverallData + TagEnd &&
-                    ovr.overallDataHeader.ver == 1 &&
+                    ovr.overallDataHeader.ver == SpartanConstants.OverallDataVersionV1 &&
                     ovr.overallDataHeader.length > 0 &&
                     Crc.Crc16(0, overallDataBytes, rest, Marshal.SizeOf<OverallDataSpartanv1_t>(ovr.overallData)) == ovr.overallDataFooter.crc)
                 {

@@ -50,7 +50,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                     // version, nonzero length and CRC of the body all agree. A block that fails
                     // any check leaves its record fields unset and adds nothing to success.
                     if (data.deviceInfoFooter.endtag == -729999988 &&
-                        data.deviceInfoHeader.ver == 1 &&
+                        data.deviceInfoHeader.ver == SpartanConstants.DeviceInfoVersion1 &&
                         data.deviceInfoHeader.length > 0 &&
                         Crc.Crc16(0, buffer, position, Marshal.SizeOf(data.deviceInfo)) == data.deviceInfoFooter.crc)
                     {
@@ -102,7 +102,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 if (data.overallDataHeader.starttag == 730000004)
                 {
                     if (data.overallDataFooter.endtag == -729999996 &&
-                        data.overallDataHeader.ver == 1 &&
+                        data.overallDataHeader.ver == SpartanConstants.OverallDataVersionV1 &&
                         data.overallDataHeader.length > 0 && Crc.Crc16(0, buffer, position,
                             Marshal.SizeOf(data.overallData)) == data.overallDataFooter.crc)
                     {
