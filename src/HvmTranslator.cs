@@ -176,19 +176,19 @@ namespace BrireTo.SDK.LDTranslatorStd
             switch (units)
             {
                 case HvmUnits.FPS:
-                    floatVal = floatVal * (float)9.80665f / (float)32.174f;
+                    floatVal = floatVal * 9.80665f / 32.174f;
                     break;
                 case HvmUnits.G:
-                    floatVal = floatVal * (float)9.80665f;
+                    floatVal = floatVal * 9.80665f;
                     break;
                 case HvmUnits.IPS:
-                    floatVal = floatVal / (float)39.3701;
+                    floatVal = floatVal / 39.3701f;
                     break;
                 case HvmUnits.dB:
                     // Inverse of a dB level: 120 dB gives 10^6, times 1E-5 and divided by 10,
                     // which is 1.0. The reference factors here are ten times those used in
                     // ConvertUnitsFromMps2, and the extra division by ten cancels that.
-                    floatVal = (float)((System.Math.Pow(10.0, floatVal / 20.0)) * ((dBRef == ReferenceLevel.OnePicoPascal) ? ((float)1E-5) : ((float)1E-4)) / 10.0f);
+                    floatVal = (float)((System.Math.Pow(10.0, floatVal / 20.0)) * ((dBRef == ReferenceLevel.OnePicoPascal) ? 1E-5f : 1E-4f) / 10.0f);
                     break;
                 case HvmUnits.MMPS:
                     floatVal = floatVal * 9.80665f;
@@ -212,7 +212,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 double aeq = GetIndexedAeq(rec, i);
                 // Scales each axis to an eight-hour reference, e.g. an Aeq of 0.5 over 2 hours
                 // (7200 s of 28800 s) gives 1.4 * 0.5 * sqrt(0.25) = 0.35 on X or Y.
-                double newVal = mult * aeq * System.Math.Sqrt((double)A8RunTime / (double)LDConvert.ConvertHoursToSeconds(8));
+                double newVal = mult * aeq * System.Math.Sqrt((double)A8RunTime / LDConvert.ConvertHoursToSeconds(8));
 
                 if (newVal > val)
                 {
@@ -225,24 +225,23 @@ namespace BrireTo.SDK.LDTranslatorStd
             return ConvertUnitsFromMps2((float)val, rec);
         }
 
-        private double GetIndexedAeq(HvmRecord rec, object index)
+        private double GetIndexedAeq(HvmRecord rec, int index)
         {
             double val = 0;
-            // The index is unboxed as int, so passing any other boxed type throws; indices outside
-            // 0 to 3 give 0.
-            switch ((int)index)
+            // Indices outside 0 to 3 give 0.
+            switch (index)
             {
                 case 0:
-                    val = (double)rec.OvAeqX;
+                    val = rec.OvAeqX;
                     break;
                 case 1:
-                    val = (double)rec.OvAeqY;
+                    val = rec.OvAeqY;
                     break;
                 case 2:
-                    val = (double)rec.OvAeqZ;
+                    val = rec.OvAeqZ;
                     break;
                 case 3:
-                    val = (double)rec.OvAeqSum;
+                    val = rec.OvAeqSum;
                     break;
             }
 

@@ -27,7 +27,7 @@ namespace BrireTo.SDK.LDTranslatorStd
             
             if (record is SpartanRecord rec && manifestEntry.length > 0)
             {
-                source.Seek((long) manifestEntry.startOffset, System.IO.SeekOrigin.Begin);
+                source.Seek(manifestEntry.startOffset, System.IO.SeekOrigin.Begin);
                 long measHistEndOffset = manifestEntry.startOffset + (long) manifestEntry.length;
                 FileInfoHeaderSpartan_t fileInfo = source.ReadStruct<FileInfoHeaderSpartan_t>();
                 int measHistFileTag = TagStart + (int) BlockTagSpartan.MeasurementHistory;

@@ -94,8 +94,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
         private static byte[] ReadBlock(Stream source, ManifestEntrySpartan_t manifestEntry)
         {
-            long start = (long) manifestEntry.startOffset;
-            long length = (long) manifestEntry.length;
+            long start = manifestEntry.startOffset;
+            long length = manifestEntry.length;
             if (start < 0 || length < 0 || length > source.Length - start)
             {
                 return null;
@@ -230,8 +230,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
         private static byte[] ReadBlock(Stream source, ManifestEntrySpartan_t manifestEntry)
         {
-            long start = (long) manifestEntry.startOffset;
-            long length = (long) manifestEntry.length;
+            long start = manifestEntry.startOffset;
+            long length = manifestEntry.length;
             if (start < 0 || length < 0 || length > source.Length - start)
             {
                 return null;
@@ -358,8 +358,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
         private static byte[] ReadBlock(Stream source, ManifestEntrySpartan_t manifestEntry)
         {
-            long start = (long)manifestEntry.startOffset;
-            long length = (long)manifestEntry.length;
+            long start = manifestEntry.startOffset;
+            long length = manifestEntry.length;
             if (start < 0 || length < 0 || length > source.Length - start)
             {
                 return null;

@@ -23,9 +23,9 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var structSize = Marshal.SizeOf(typeof(OverallDataFileSpartanV4_t));
                 // The entry must hold at least the whole struct and must lie inside the stream.
                 // Otherwise the struct conversion and the fixed-offset CRC checks would run past
-                // the data read. The casts to long keep offset plus length from overflowing.
-                if ((long) manifestEntry.length < structSize ||
-                    (long) manifestEntry.startOffset + (long) manifestEntry.length > source.Length)
+                // the data read. The cast to long keeps offset plus length from overflowing.
+                if (manifestEntry.length < structSize ||
+                    (long) manifestEntry.startOffset + manifestEntry.length > source.Length)
                 {
                     return ParseResult.CriticalError;
                 }
@@ -54,7 +54,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                         data.deviceInfoHeader.length > 0 &&
                         Crc.Crc16(0, buffer, position, Marshal.SizeOf(data.deviceInfo)) == data.deviceInfoFooter.crc)
                     {
-                        rec.DeviceInfo = (DeviceInfoSpartan_t) data.deviceInfo;
+                        rec.DeviceInfo = data.deviceInfo;
                         // The fixed-size char fields are padded with NUL characters, which are
                         // trimmed off. The model string then selects the meter type.
                         rec.Model = new string(data.deviceInfo.Model.value).Trim('\0');
@@ -78,7 +78,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                         data.systemSettingsHeader.length > 0 && Crc.Crc16(0, buffer, position,
                             Marshal.SizeOf(data.systemSettings)) == data.systemSettingsFooter.crc)
                     {
-                        rec.SysSettings = (SysSettingsSpartan_t) data.systemSettings;
+                        rec.SysSettings = data.systemSettings;
                         success++;
                     }
                 }
@@ -92,7 +92,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                         data.measurementSettingsHeader.length > 0 && Crc.Crc16(0, buffer, position,
                             Marshal.SizeOf(data.measurementSettings)) == data.measurementSettingsFooter.crc)
                     {
-                        rec.MeasSettings = (MeasSettingsSpartan_t) data.measurementSettings;
+                        rec.MeasSettings = data.measurementSettings;
                         success++;
                     }
                 }
@@ -106,7 +106,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                         data.overallDataHeader.length > 0 && Crc.Crc16(0, buffer, position,
                             Marshal.SizeOf(data.overallData)) == data.overallDataFooter.crc)
                     {
-                        rec.OverallData = (OverallDataSpartan_t) data.overallData;
+                        rec.OverallData = data.overallData;
                         success++;
                     }
                 }
@@ -208,9 +208,9 @@ namespace BrireTo.SDK.LDTranslatorStd
                 var structSize = Marshal.SizeOf(typeof(OverallDataFileSpartanV5_t));
                 // The entry must hold at least the whole struct and must lie inside the stream.
                 // Otherwise the struct conversion and the fixed-offset CRC checks would run past
-                // the data read. The casts to long keep offset plus length from overflowing.
-                if ((long) manifestEntry.length < structSize ||
-                    (long) manifestEntry.startOffset + (long) manifestEntry.length > source.Length)
+                // the data read. The cast to long keeps offset plus length from overflowing.
+                if (manifestEntry.length < structSize ||
+                    (long) manifestEntry.startOffset + manifestEntry.length > source.Length)
                 {
                     return ParseResult.CriticalError;
                 }
@@ -240,7 +240,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                         data.deviceInfoHeader.length > 0 &&
                         Crc.Crc16(0, buffer, position, Marshal.SizeOf(data.deviceInfo)) == data.deviceInfoFooter.crc)
                     {
-                        rec.DeviceInfo = (DeviceInfoSpartan_t) data.deviceInfo;
+                        rec.DeviceInfo = data.deviceInfo;
                         // The fixed-size char fields are padded with NUL characters, which are
                         // trimmed off. The model string then selects the meter type.
                         rec.Model = new string(data.deviceInfo.Model.value).Trim('\0');
@@ -262,7 +262,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                         data.systemSettingsHeader.length > 0 && Crc.Crc16(0, buffer, position,
                             Marshal.SizeOf(data.systemSettings)) == data.systemSettingsFooter.crc)
                     {
-                        rec.SysSettings = (SysSettingsSpartan_t) data.systemSettings;
+                        rec.SysSettings = data.systemSettings;
                         success++;
                     }
                 }
@@ -276,7 +276,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                         data.measurementSettingsHeader.length > 0 && Crc.Crc16(0, buffer, position,
                             Marshal.SizeOf(data.measurementSettings)) == data.measurementSettingsFooter.crc)
                     {
-                        rec.MeasSettings = (MeasSettingsSpartan_t) data.measurementSettings;
+                        rec.MeasSettings = data.measurementSettings;
                         success++;
                     }
                 }
@@ -290,7 +290,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                         data.overallDataHeader.length > 0 && Crc.Crc16(0, buffer, position,
                             Marshal.SizeOf(data.overallData)) == data.overallDataFooter.crc)
                     {
-                        rec.OverallData = (OverallDataSpartan_t) data.overallData;
+                        rec.OverallData = data.overallData;
                         success++;
                     }
                 }

@@ -57,7 +57,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                     overallData.deviceInfoHeader.length > 0 &&
                     Crc.Crc16(0, buffer, dataPos, Marshal.SizeOf(overallData.deviceInfo)) == overallData.deviceInfoFooter.crc)
                 {
-                    runRecord.DeviceInfo = (DeviceInfoSpartan_t)overallData.deviceInfo;
+                    runRecord.DeviceInfo = overallData.deviceInfo;
 
                     // The fixed-size char fields are padded with NUL characters, and those are
                     // trimmed off.
@@ -78,7 +78,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                     Crc.Crc16(0, buffer, dataPos, Marshal.SizeOf(overallData.systemSettings)) == overallData.systemSettingsFooter.crc)
                 {
 
-                    runRecord.SysSettings = (SysSettingsSpartan_t)overallData.systemSettings;
+                    runRecord.SysSettings = overallData.systemSettings;
                     blocksParsed++;
                 }
 
@@ -93,7 +93,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                     // Dos1Enable is forced ON before the copy, whatever the file holds, so the
                     // record always shows it enabled for this format.
                     overallData.measurementSettings.Dos1Enable = PropOnOff_t.ON; // Spartan v6 does not expose DOS1case, following the logic from meter firmware v3.32
-                    runRecord.MeasSettings = (MeasSettingsSpartan_t)overallData.measurementSettings;
+                    runRecord.MeasSettings = overallData.measurementSettings;
                     blocksParsed++;
                 }
 
@@ -105,7 +105,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                     overallData.overallDataHeader.length > 0 &&
                     Crc.Crc16(0, buffer, dataPos, Marshal.SizeOf(overallData.overallData)) == overallData.overallDataFooter.crc)
                 {
-                    runRecord.OverallData = (OverallDataSpartan_t)overallData.overallData;
+                    runRecord.OverallData = overallData.overallData;
                     blocksParsed++;
                 }
 

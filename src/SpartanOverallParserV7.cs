@@ -52,7 +52,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                     overallData.deviceInfoHeader.length > 0 &&
                     Crc.Crc16(0, buffer, dataPos, Marshal.SizeOf(overallData.deviceInfo)) == overallData.deviceInfoFooter.crc)
                 {
-                    runRecord.DeviceInfo = (DeviceInfoSpartan_t)overallData.deviceInfo;
+                    runRecord.DeviceInfo = overallData.deviceInfo;
 
                     // The char arrays are NUL-padded, and the padding is trimmed off.
                     runRecord.Model = new string(overallData.deviceInfo.Model.value).Trim('\0');
@@ -72,7 +72,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                     Crc.Crc16(0, buffer, dataPos, Marshal.SizeOf(overallData.systemSettings)) == overallData.systemSettingsFooter.crc)
                 {
 
-                    runRecord.SysSettings = (SysSettingsSpartan_t)overallData.systemSettings;
+                    runRecord.SysSettings = overallData.systemSettings;
                     blocksParsed++;
                 }
 
@@ -87,7 +87,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                     // Dos1Enable is always overwritten to ON before the settings are copied into
                     // the record.
                     overallData.measurementSettings.Dos1Enable = PropOnOff_t.ON; // Spartan does not expose DOS1case, following the logic from meter firmware v3.32
-                    runRecord.MeasSettings = (MeasSettingsSpartan_t)overallData.measurementSettings;
+                    runRecord.MeasSettings = overallData.measurementSettings;
                     blocksParsed++;
                 }
 
@@ -99,7 +99,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                     overallData.overallDataHeader.length > 0 &&
                     Crc.Crc16(0, buffer, dataPos, Marshal.SizeOf(overallData.overallData)) == overallData.overallDataFooter.crc)
                 {
-                    runRecord.OverallData = (OverallDataSpartan_t)overallData.overallData;
+                    runRecord.OverallData = overallData.overallData;
                     blocksParsed++;
                 }
 
