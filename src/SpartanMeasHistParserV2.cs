@@ -42,12 +42,10 @@ namespace BrireTo.SDK.LDTranslatorStd
                         rec.Intervals = new List<SpartanInterval>();
                     }
 
-                    int blockSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(MeasHistSpartan_t));
-
                     while (source.Position < measHistEndOffset)
                     {
                         long testOffset = source.Position;
-                        MeasHistSpartan_t test = source.ReadStruct<MeasHistSpartan_t>();
+                        source.ReadStruct<MeasHistSpartan_t>();
 
                         long testOffsetEnd = source.Position;
                         if (testOffset == testOffsetEnd) // end of file.
@@ -81,9 +79,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                                     case BlockTagSpartan.MeasAnyData:
                                         measRec.measAnyDataHeader = test2;
                                         measRec.measAnyData = source.ReadStruct<MeasAnyDataSpartan_t>();
-                                        (bool success, MeasHistSpartan_t resultMeasRec) =
-                                            ParseMeasHistAnyData(source, rec, measRec); measRec = resultMeasRec;
-                                        goodRecord = success;
+                                        (goodRecord, measRec) = ParseMeasHistAnyData(source, rec, measRec);
                                         break;
                                     default:
                                         break;

@@ -41,7 +41,6 @@ namespace BrireTo.SDK.LDTranslatorStd
                 rec.SerialNumber = "0000000";
                 rec.FwVersion = "0.001";
                 var ovrV1Rest = overallDataBytes.Skip(Marshal.SizeOf<FileInfoHeaderSpartan_t>(ovr.fileHeader) + Marshal.SizeOf<BlockHeaderSpartan_t>());
-                int rest = Marshal.SizeOf<FileInfoHeaderSpartan_t>(ovr.fileHeader) + Marshal.SizeOf<BlockHeaderSpartan_t>(ovr.systemSettingsHeader);
 
                 if (ValidateBlock(ovr.systemSettingsHeader, ovr.systemSettingsFooter, ovrV1Rest.Take(Marshal.SizeOf(ovr.systemSettings)), BlockTagSpartan.SystemSettings, 2))
                 {

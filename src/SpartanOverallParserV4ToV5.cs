@@ -145,12 +145,11 @@ namespace BrireTo.SDK.LDTranslatorStd
                     {
                         // Only the date and sensitivity are copied. Deviation stays at its default
                         // for pre-cal.
-                        var pre = new PrePostCalSpartan_v2_t()
+                        rec.PreCal = new PrePostCalSpartan_v2_t()
                         {
                             date = data.preCalData.date,
                             sensitivity = data.preCalData.sensitivity
                         };
-                        rec.PreCal = pre;
                         success++;
                     }
                 }
@@ -345,12 +344,11 @@ namespace BrireTo.SDK.LDTranslatorStd
                     {
                         // Only the date and sensitivity are copied. Deviation stays at its default
                         // for pre-cal.
-                        var pre = new PrePostCalSpartan_v2_t()
+                        rec.PreCal = new PrePostCalSpartan_v2_t()
                         {
                             date = data.preCalData.date,
                             sensitivity = data.preCalData.sensitivity
                         };
-                        rec.PreCal = pre;
                         success++;
                     }
                 }

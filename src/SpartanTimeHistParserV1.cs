@@ -98,13 +98,12 @@ namespace BrireTo.SDK.LDTranslatorStd
                             // This only happens the first time. It defines the basis for displaying the data
                             if (dosRecord.MetricMetaMapping == null)
                             {
-                                var metricMeta =
+                                dosRecord.MetricMetaMapping =
                                     TimeHistoryEntry_t.MapMetricData(thBlock.metricEnabledFlags,
                                         0,
                                         0,
                                         0,
                                         false, SpartanFileBlockVersion.V1);
-                                dosRecord.MetricMetaMapping = metricMeta;
                             }
 
                             // The recording-status bit is taken out so it is never reported as a

@@ -92,13 +92,12 @@ namespace BrireTo.SDK.LDTranslatorStd
                             // This only happens the first time. It defines the basis for displaying the data
                             if (dosRecord.MetricMetaMapping == null)
                             {
-                                var metricMeta =
+                                dosRecord.MetricMetaMapping =
                                     TimeHistoryEntry_t.MapMetricData(thBlock.metricEnabledFlags,
                                         0,
                                         0,
                                         0,
                                         false, SpartanFileBlockVersion.V2);
-                                dosRecord.MetricMetaMapping = metricMeta;
                             }
 
                             while (memStream.Position < memStream.Length && (recordCount++) < thBlock.numRecords)

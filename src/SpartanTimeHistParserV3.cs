@@ -174,12 +174,10 @@ namespace BrireTo.SDK.LDTranslatorStd
                                     // later blocks reuse it even if their flags differ.
                                     if (dataRec.MetricMetaMapping == null)
                                     {
-                                        IList<X21MetricMeta> thMetricMetaList =
+                                        dataRec.MetricMetaMapping =
                                             TimeHistoryEntry_t.MapMetricData(thBlockHeader.metricEnabledFlags,
                                                 TimeHistoryMetricFlags_B2.None, TimeHistoryMetricFlags_B3.None,
                                                 TimeHistoryMetricFlags_B4.None, thBlockHeader.period < 0, _fileVersion);
-
-                                        dataRec.MetricMetaMapping = thMetricMetaList;
                                     }
 
                                     // Stops at the end of the block buffer even when numRecords

@@ -160,8 +160,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                 }
             }
 
-            Tuple<ServiceReply, IDataFileInfo> ret = new Tuple<ServiceReply, IDataFileInfo>(reply, retData);
-            return ret;
+            return new Tuple<ServiceReply, IDataFileInfo>(reply, retData);
         }
 
         public override bool ClearExistingMetadata(string filePath)
@@ -267,15 +266,13 @@ namespace BrireTo.SDK.LDTranslatorStd
             }
             catch (LDRecordSizeException ex)
             {
-                string details = ex.Message;
                 reply.Response = ServiceResponse.CorruptFile;
-                reply.Message = $"Translate file: [{Path.GetFileName(fileName)}]: Fail - {details}.";
+                reply.Message = $"Translate file: [{Path.GetFileName(fileName)}]: Fail - {ex.Message}.";
             }
             catch (LDObsoleteFirmwareException ex)
             {
-                string details = ex.Message;
                 reply.Response = ServiceResponse.ObsoleteFirmware;
-                reply.Message = $"Translate file: [{Path.GetFileName(fileName)}]: Fail - {details}.";
+                reply.Message = $"Translate file: [{Path.GetFileName(fileName)}]: Fail - {ex.Message}.";
             }
             catch (ParseException ex)
             {
@@ -288,9 +285,8 @@ namespace BrireTo.SDK.LDTranslatorStd
             }
             catch (Exception ex)
             {
-                string details = ex.Message;
                 reply.Response = ServiceResponse.FatalParseError;
-                reply.Message = $"Translate file: [{Path.GetFileName(fileName)}]: Fail - Unknown exception.{System.Environment.NewLine}Exception message: {details}.";
+                reply.Message = $"Translate file: [{Path.GetFileName(fileName)}]: Fail - Unknown exception.{System.Environment.NewLine}Exception message: {ex.Message}.";
             }
             finally
             {
