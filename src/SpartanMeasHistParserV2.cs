@@ -23,7 +23,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         {
             ParseResult result = ParseResult.NoResult;
             bool goodRecord = false;
-            int goodRecs = 0;
+            int badRecs = 0;
             
             if (record is SpartanRecord rec && manifestEntry.length > 0)
             {
@@ -44,15 +44,15 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                     while (source.Position < measHistEndOffset)
                     {
-                        long testOffset = source.Position;
+                        long readStart = source.Position;
                         source.ReadStruct<MeasHistSpartan_t>();
 
-                        long testOffsetEnd = source.Position;
-                        if (testOffset == testOffsetEnd) // end of file.
+                        long readEnd = source.Position;
+                        if (readStart == readEnd) // end of file.
                         {
                             break;
                         }
-                        source.Position = testOffset;
+                        source.Position = readStart;
 
                         MeasHistSpartan_t measRec = new MeasHistSpartan_t();
                         measRec.measRecordHeader = source.ReadStruct<BlockHeaderSpartan_t>();
@@ -65,19 +65,19 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                             while (source.Position < Math.Min(recordEnd, measHistEndOffset))
                             {
-                                testOffset = source.Position;
-                                BlockHeaderSpartan_t test2 = source.ReadStruct<BlockHeaderSpartan_t>();
+                                readStart = source.Position;
+                                BlockHeaderSpartan_t blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
 
-                                if (testOffset == source.Position)
+                                if (readStart == source.Position)
                                 {
                                     break;
                                 }
 
-                                BlockTagSpartan tag = (BlockTagSpartan) (test2.starttag - TagStart);
+                                BlockTagSpartan tag = (BlockTagSpartan) (blockHeader.starttag - TagStart);
                                 switch (tag)
                                 {
                                     case BlockTagSpartan.MeasAnyData:
-                                        measRec.measAnyDataHeader = test2;
+                                        measRec.measAnyDataHeader = blockHeader;
                                         measRec.measAnyData = source.ReadStruct<MeasAnyDataSpartan_t>();
                                         (goodRecord, measRec) = ParseMeasHistAnyData(source, rec, measRec);
                                         break;
@@ -87,7 +87,7 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                                 if (!goodRecord)
                                 {
-                                    goodRecs++;
+                                    badRecs++;
                                 }
                             }
 
@@ -101,7 +101,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                         }
                     }
 
-                    result = goodRecs > 0 ? ParseResult.PartialError : goodRecord ? ParseResult.Success : ParseResult.CriticalError;
+                    result = badRecs > 0 ? ParseResult.PartialError : goodRecord ? ParseResult.Success : ParseResult.CriticalError;
                 }
             }
 

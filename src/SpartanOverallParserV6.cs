@@ -120,14 +120,14 @@ namespace BrireTo.SDK.LDTranslatorStd
                     // The record keeps a 48-bin layout, but this format supplies only NumOba
                     // bands. Bins from NumOba up to NumObaAllBins are left at their default
                     // values.
-                    ObaData48Bins_t xOba = new ObaData48Bins_t();
-                    xOba.oba = new DetectorTs_t[SpartanConstants.NumObaAllBins];
+                    ObaData48Bins_t obaData = new ObaData48Bins_t();
+                    obaData.oba = new DetectorTs_t[SpartanConstants.NumObaAllBins];
                     for (int i = 0; i < SpartanConstants.NumOba; i++)
                     {
-                        xOba.oba[i] = overallData.obaData.oba[i];
+                        obaData.oba[i] = overallData.obaData.oba[i];
                     }
 
-                    runRecord.ObaData = xOba;
+                    runRecord.ObaData = obaData;
                     blocksParsed++;
                 }
 
@@ -154,11 +154,11 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                     // The V6 pre-cal block is mapped into the v2 shape by copying only date and
                     // sensitivity. The other fields keep their defaults.
-                    PrePostCalSpartan_v2_t PreCal = new PrePostCalSpartan_v2_t();
-                    PreCal.date = overallData.preCalData.date;
-                    PreCal.sensitivity = overallData.preCalData.sensitivity;
+                    PrePostCalSpartan_v2_t preCal = new PrePostCalSpartan_v2_t();
+                    preCal.date = overallData.preCalData.date;
+                    preCal.sensitivity = overallData.preCalData.sensitivity;
 
-                    runRecord.PreCal = PreCal;
+                    runRecord.PreCal = preCal;
                     blocksParsed++;
                 }
                 dataPos += Marshal.SizeOf(overallData.preCalData) + Marshal.SizeOf(overallData.preCalDataFooter) + Marshal.SizeOf(overallData.postCalDataHeader);
@@ -169,16 +169,16 @@ namespace BrireTo.SDK.LDTranslatorStd
                     overallData.postCalDataHeader.length > 0 &&
                     Crc.Crc16(0, buffer, dataPos, Marshal.SizeOf(overallData.postCalData)) == overallData.postCalDataFooter.crc)
                 {
-                    PrePostCalSpartan_v2_t PostCal = new PrePostCalSpartan_v2_t();
-                    PostCal.date = overallData.postCalData.date;
-                    PostCal.sensitivity = overallData.postCalData.sensitivity;
+                    PrePostCalSpartan_v2_t postCal = new PrePostCalSpartan_v2_t();
+                    postCal.date = overallData.postCalData.date;
+                    postCal.sensitivity = overallData.postCalData.sensitivity;
                     // Deviation is the post sensitivity minus the pre sensitivity, for example
                     // 0.52 − 0.50 = 0.02. If the pre-cal block failed, runRecord.PreCal is
                     // whatever it already held, so this value relies on pre-cal having been parsed
                     // first.
-                    PostCal.deviation = PostCal.sensitivity - runRecord.PreCal.sensitivity;
+                    postCal.deviation = postCal.sensitivity - runRecord.PreCal.sensitivity;
 
-                    runRecord.PostCal = PostCal;
+                    runRecord.PostCal = postCal;
                     blocksParsed++;
                 }
 

@@ -113,14 +113,14 @@ namespace BrireTo.SDK.LDTranslatorStd
                 {
                     // Only the first NumOba bins are filled. The rest of the NumObaAllBins array
                     // keeps default entries.
-                    ObaData48Bins_t xOba = new ObaData48Bins_t();
-                    xOba.oba = new DetectorTs_t[SpartanConstants.NumObaAllBins];
+                    ObaData48Bins_t obaData = new ObaData48Bins_t();
+                    obaData.oba = new DetectorTs_t[SpartanConstants.NumObaAllBins];
                     for (int i = 0; i < SpartanConstants.NumOba; i++)
                     {
-                        xOba.oba[i] = overallData.obaData.oba[i];
+                        obaData.oba[i] = overallData.obaData.oba[i];
                     }
 
-                    runRecord.ObaData = xOba;
+                    runRecord.ObaData = obaData;
                     blocksParsed++;
                 }
 

@@ -22,13 +22,13 @@ namespace BrireTo.SDK.LDTranslatorStd
             if (record is SpartanRecord dataRec)
             {
                 source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
-                var parsePosition = manifestEntry.startOffset + manifestEntry.length;
+                var sectionEnd = manifestEntry.startOffset + manifestEntry.length;
                 var overallBytes = new byte[manifestEntry.length];
                 var parseSuccesses = 0;
                 _overallFile = LDConvert.ByteArrayToStruct<OverallDataFileSpartan_t>(overallBytes, 0);
                 _overallFile.fileHeader = source.ReadStruct<FileInfoHeaderSpartan_t>();
                 dataRec.DataFileName = _overallFile.fileHeader.name;
-                while (source.Position < parsePosition)
+                while (source.Position < sectionEnd)
                 {
                     var header = new BlockHeaderSpartan_t();
                     source.Read(overallBytes, 0, Marshal.SizeOf(header));

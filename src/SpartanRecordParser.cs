@@ -161,10 +161,10 @@ namespace BrireTo.SDK.LDTranslatorStd
 
             source.Seek(offset, SeekOrigin.Begin);
 
-            bool moreProcessingNeeded = false;
+            bool found = false;
             // Stops at the first match or at the end of the stream. The return value is true only
             // when startOffset was updated.
-            while (moreProcessingNeeded == false && source.Position < source.Length)
+            while (found == false && source.Position < source.Length)
             {
                 long currentPosition = source.Position;
                 int nbytes = source.Read(buf, 0, buf.Length);
@@ -174,7 +174,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                     // Scanning starts MaxDosFilenameLen bytes into the buffer because the block
                     // name field sits just before the tag. An earlier start would read the name
                     // from before the buffer.
-                    for (int i = SpartanConstants.MaxDosFilenameLen; i <= nbytes - sizeof(int) && !moreProcessingNeeded; ++i)
+                    for (int i = SpartanConstants.MaxDosFilenameLen; i <= nbytes - sizeof(int) && !found; ++i)
                     {
                         //The DOS file name length should be checked before the tag or the start offset will be off
                         if (*(int*)(data + i) == tag)
@@ -198,14 +198,14 @@ namespace BrireTo.SDK.LDTranslatorStd
                                 // The start offset points at the name field in front of the tag,
                                 // not at the tag itself.
                                 manifestEntry.startOffset = (int)currentPosition + i - SpartanConstants.MaxDosFilenameLen;
-                                moreProcessingNeeded = true;
+                                found = true;
                             }
 
                             //this is for finding an incremental end tag
-                            if (moreProcessingNeeded == false && tag == IncrementalEndTag)
+                            if (found == false && tag == IncrementalEndTag)
                             {
                                 manifestEntry.startOffset = (int)(currentPosition + i);
-                                moreProcessingNeeded = true;
+                                found = true;
                             }
                         }
                     }
@@ -213,11 +213,11 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 // The next chunk starts far enough back that a name and tag lying across the
                 // edge of this one fit in it.
-                if (!moreProcessingNeeded && source.Position < source.Length)
+                if (!found && source.Position < source.Length)
                     source.Seek(-(SpartanConstants.MaxDosFilenameLen + sizeof(int) - 1), SeekOrigin.Current);
             }
 
-            return moreProcessingNeeded;
+            return found;
         }
 
         public static ParseResult Translate(Stream source, BrireTo.SDK.LDCommonStd.Interface.ISpartanRecord record, BrireTo.SDK.LDCommonStd.Core.ManifestBlockSpartan_t manifest, SpartanFileBlock blockSelection)
@@ -477,7 +477,7 @@ namespace BrireTo.SDK.LDTranslatorStd
             // Markers are extracted, and the note stripped, only when time history exists.
             if (rec.TimeHistory.Count > 0)
             {
-                string strippedMarkers = string.Empty;
+                string strippedNote = string.Empty;
 
                 string[] noteItems = SplitSummaryNote(rec.Note, rec.MeterType);
 
@@ -487,10 +487,10 @@ namespace BrireTo.SDK.LDTranslatorStd
                     // note. The rest are trimmed and joined with newlines.
                     if (!item.Contains(@"] " + LDConstants.X21_MARKER_CHAR))
                     {
-                        strippedMarkers += item.Trim() + Environment.NewLine;
+                        strippedNote += item.Trim() + Environment.NewLine;
                     }
                 }
-                rec.Note = strippedMarkers;
+                rec.Note = strippedNote;
 
                 // Markers are processed in timestamp order, so merged content builds up
                 // chronologically.
