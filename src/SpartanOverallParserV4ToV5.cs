@@ -40,8 +40,8 @@ namespace BrireTo.SDK.LDTranslatorStd
 
                 rec.DataFileName = data.fileHeader.name;
                 // Position is the buffer offset of a block's body: every earlier struct plus this
-                // block's header. For example, a 64-byte file header and a 12-byte block header
-                // put the device info body at 76. The CRC covers only that body, not the header or
+                // block's header. For example, a 25-byte file header and a 12-byte block header
+                // put the device info body at 37. The CRC covers only that body, not the header or
                 // footer.
                 var position = Marshal.SizeOf(data.fileHeader) + Marshal.SizeOf(data.deviceInfoHeader);
                 if (data.deviceInfoHeader.starttag == 730000012) // Device Info
@@ -225,8 +225,8 @@ namespace BrireTo.SDK.LDTranslatorStd
                 rec.DataFileName = data.fileHeader.name;
 
                 // Position is the buffer offset of a block's body: every earlier struct plus this
-                // block's header. For example, a 64-byte file header and a 12-byte block header
-                // put the device info body at 76. The CRC covers only that body, not the header or
+                // block's header. For example, a 25-byte file header and a 12-byte block header
+                // put the device info body at 37. The CRC covers only that body, not the header or
                 // footer.
                 var position = Marshal.SizeOf(data.fileHeader) + Marshal.SizeOf(data.deviceInfoHeader);
                 if (data.deviceInfoHeader.starttag == 730000012) // Device Info

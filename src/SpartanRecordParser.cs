@@ -94,7 +94,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         }
 
         /// <summary>
-        /// Converters a manifest tag to the equivalent TAG, which is the block header tags
+        /// Converts a manifest tag to the equivalent block header tag
         /// </summary>
         /// <param name="manifestTag"></param>
         /// <returns></returns>
@@ -377,7 +377,7 @@ namespace BrireTo.SDK.LDTranslatorStd
                         bool foundFileheader = false;
                         SpartanFileBlockVersion version = SpartanFileBlockVersion.V0;
 
-                        //See if the file/block header exists at the indicate offset
+                        //See if the file/block header exists at the indicated offset
                         source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
                         int blockHeaderLen = Math.Max(FileHeaderSize, BlockHeaderSize);
                         byte[] data = new byte[blockHeaderLen];

@@ -22,7 +22,7 @@ namespace BrireTo.SDK.LDTranslatorStd
             ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             var retval = ParseResult.NoResult;
-            // VALIDATE PARAMYS
+            // VALIDATE PARAMS
             var dosRecord = record as SpartanRecord;
             if (dosRecord == null || manifestEntry.length <= 0)
                 return retval;

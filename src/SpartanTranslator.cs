@@ -24,7 +24,7 @@ namespace BrireTo.SDK.LDTranslatorStd
     public class SpartanTranslator : TranslatorBase, ISpartanTranslator
     {
         // We can now jump directly to the block we would like to parse instead of going through all
-        // bytes of a 720-meeting data file.
+        // bytes of a data file.
 
         public SpartanTranslator()
         {
@@ -90,17 +90,17 @@ namespace BrireTo.SDK.LDTranslatorStd
             {
                 try
                 {
-                    // Attempt to open the file exclusively.
+                    // Attempt to open the file; this fails while another holder has it exclusively.
                     using (var stream = OpenFile(fileName))
                     {
-                        // If we get here, then the file is successfully opened and locked
+                        // If we get here, then the file is successfully opened
                         doTranslate = true;
                         stream.Close();
                     }
                 }
                 catch (Exception)
                 {
-                    // An error occurred (likely the file is already in use or accessible)
+                    // An error occurred (likely the file is already in use or inaccessible)
                     Thread.Sleep(500);
                     // The continue still runs the while test, so a failed open uses up one of the
                     // attempts.
