@@ -62,7 +62,7 @@ namespace BrireTo.SDK.LDTranslatorStd
         /// <param name="numRecords"></param>
         /// <returns></returns>
         ///
-        public new Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName,
+        public Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName,
             SpartanFileBlock blockSelect = SpartanFileBlock.AnyBlock, int index = 0, int numRecords = 1)
         {
             // The response starts as -1 so that an untouched reply is not mistaken for a defined
